@@ -340,13 +340,13 @@ namespace UnityEngine
         public void CancelInvoke() { }
     }
 
-    public sealed class Coroutine { }
+    public sealed partial class Coroutine { }
 
     /// <summary>
     /// Not part of Unity: drives the frames of this stand-in. Each Tick advances Time and runs
     /// Start (once), Update and LateUpdate on every live, enabled MonoBehaviour.
     /// </summary>
-    public static class EngineLoop
+    public static partial class EngineLoop
     {
         public static void Tick(float deltaTime = 0.02f)
         {
@@ -366,7 +366,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static float unscaledTime { get { return time; } }

@@ -4,21 +4,21 @@ using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { }
+    public partial class UIBehaviour : MonoBehaviour { }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : EventSystems.UIBehaviour
+    public partial class Graphic : EventSystems.UIBehaviour
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
     }
-    public class MaskableGraphic : Graphic { }
+    public partial class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
@@ -27,29 +27,29 @@ namespace UnityEngine.UI
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
-    public class Text : MaskableGraphic
+    public partial class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
         public int fontSize { get; set; } = 14;
         public Font font { get; set; }
     }
 
-    public class Selectable : EventSystems.UIBehaviour
+    public partial class Selectable : EventSystems.UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
     }
 
-    public class Button : Selectable
+    public partial class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        public partial class ButtonClickedEvent : UnityEvent { }
         private ButtonClickedEvent _onClick = new ButtonClickedEvent();
         public ButtonClickedEvent onClick { get { return _onClick; } set { _onClick = value; } }
         // A clone gets its own listeners list, starting from the original's.
         protected override void OnCloned() { }
     }
 
-    public class RectOffset
+    public partial class RectOffset
     {
         public int left, right, top, bottom;
         public RectOffset() { }
@@ -58,13 +58,13 @@ namespace UnityEngine.UI
         public int vertical { get { return top + bottom; } }
     }
 
-    public abstract class LayoutGroup : EventSystems.UIBehaviour
+    public abstract partial class LayoutGroup : EventSystems.UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
@@ -74,10 +74,10 @@ namespace UnityEngine.UI
         public bool childScaleWidth { get; set; }
         public bool childScaleHeight { get; set; }
     }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    public class GridLayoutGroup : LayoutGroup
+    public partial class GridLayoutGroup : LayoutGroup
     {
         public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
@@ -86,7 +86,7 @@ namespace UnityEngine.UI
         public int constraintCount { get; set; } = 2;
     }
 
-    public class LayoutElement : EventSystems.UIBehaviour
+    public partial class LayoutElement : EventSystems.UIBehaviour
     {
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
@@ -96,14 +96,14 @@ namespace UnityEngine.UI
         public bool ignoreLayout { get; set; }
     }
 
-    public class ContentSizeFitter : EventSystems.UIBehaviour
+    public partial class ContentSizeFitter : EventSystems.UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
-    public static class LayoutRebuilder
+    public static partial class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
         public static void MarkLayoutForRebuild(RectTransform rect) { }
@@ -124,7 +124,7 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
-    public class TMP_FontAsset : Object { }
+    public partial class TMP_FontAsset : Object { }
 
     public struct TMP_CharacterInfo
     {
@@ -133,13 +133,13 @@ namespace TMPro
         public bool isVisible;
     }
 
-    public class TMP_TextInfo
+    public partial class TMP_TextInfo
     {
         public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
     }
 
-    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    public abstract partial class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
@@ -171,6 +171,6 @@ namespace TMPro
         protected override void OnCloned() { textInfo = new TMP_TextInfo(); }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
+    public partial class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshPro : TMP_Text { }
 }

@@ -93,7 +93,7 @@ namespace UnityEngine
         public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } }
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float Epsilon = 1.401298E-45f;
         public static float Max(float a, float b) { return a > b ? a : b; }
@@ -127,7 +127,7 @@ namespace UnityEngine
     }
 
     /// <summary>Keys are held by whoever drives the stand-in (Input.SetKey), as a player would.</summary>
-    public static class Input
+    public static partial class Input
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         public static void SetKey(KeyCode key, bool down) { if (down) Held.Add(key); else Held.Remove(key); }
@@ -146,11 +146,11 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
     }
-    public class BoxCollider : Collider { }
-    public class SphereCollider : Collider { }
-    public class Rigidbody : Component { }
+    public partial class BoxCollider : Collider { }
+    public partial class SphereCollider : Collider { }
+    public partial class Rigidbody : Component { }
 
-    public static class Physics
+    public static partial class Physics
     {
         /// <summary>Every live, active collider whose centre lies within radius (+ its own radius).</summary>
         public static Collider[] OverlapSphere(Vector3 position, float radius)
@@ -161,7 +161,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return OverlapSphere(position, radius); }
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) { Console.WriteLine(message); }
         public static void LogWarning(object message) { Console.WriteLine("[Warning] " + message); }
@@ -169,38 +169,38 @@ namespace UnityEngine
         public static void LogException(Exception e) { Console.WriteLine("[Exception] " + e); }
     }
 
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
-    public class Sprite : Object
+    public partial class Texture : Object { }
+    public partial class Texture2D : Texture { }
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; set; }
         public Rect rect { get; set; }
         public static Sprite Create(Texture2D t, Rect r, Vector2 pivot) { return new Sprite { texture = t, rect = r }; }
     }
-    public class Font : Object { }
-    public class Material : Object { }
-    public class Shader : Object { }
-    public class AudioClip : Object { }
+    public partial class Font : Object { }
+    public partial class Material : Object { }
+    public partial class Shader : Object { }
+    public partial class AudioClip : Object { }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isPlaying { get { return true; } }
         public static string version { get { return "stub"; } }
         public static bool isBatchMode { get { return true; } }
     }
 
-    public static class LayerMask
+    public static partial class LayerMask
     {
         public static int NameToLayer(string name) { return 0; }
         public static int GetMask(params string[] names) { return ~0; }
     }
 
-    public class Canvas : Behaviour { }
-    public class CanvasGroup : Behaviour { public float alpha { get; set; } = 1f; public bool interactable { get; set; } = true; public bool blocksRaycasts { get; set; } = true; }
-    public class Renderer : Component { public bool enabled { get; set; } = true; }
-    public class ParticleSystem : Component { public void Play() { } }
-    public class AudioSource : Behaviour { public void Play() { } }
-    public class Animator : Behaviour { }
+    public partial class Canvas : Behaviour { }
+    public partial class CanvasGroup : Behaviour { public float alpha { get; set; } = 1f; public bool interactable { get; set; } = true; public bool blocksRaycasts { get; set; } = true; }
+    public partial class Renderer : Component { public bool enabled { get; set; } = true; }
+    public partial class ParticleSystem : Component { public void Play() { } }
+    public partial class AudioSource : Behaviour { public void Play() { } }
+    public partial class Animator : Behaviour { }
 }
 
 namespace UnityEngine.Events
@@ -208,7 +208,7 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public class UnityEvent
+    public partial class UnityEvent
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { _calls.Add(call); }
@@ -217,7 +217,7 @@ namespace UnityEngine.Events
         public void Invoke() { foreach (UnityAction a in _calls.ToArray()) a(); }
         public int GetPersistentEventCount() { return 0; }
     }
-    public class UnityEvent<T0>
+    public partial class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { _calls.Add(call); }
@@ -233,7 +233,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; set; }
         public bool isLoaded { get { return true; } }
     }
-    public static class SceneManager
+    public static partial class SceneManager
     {
         public static Scene GetActiveScene() { return new Scene { name = "main" }; }
     }

@@ -95,6 +95,64 @@ namespace KydlCore.Common
         }
     }
 
+    /// <summary>Marks a static method the test harness can call by <see cref="Id"/>.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class TestHookAttribute : Attribute
+    {
+        public TestHookAttribute(string id) { Id = id; }
+        public string Id { get; }
+    }
+
+    public static class TestLabSupport
+    {
+        /// <summary>
+        /// Runs each static check method (no parameters, returns "PASS: ..", "FAIL: .." or "SKIP: ..") of
+        /// <paramref name="checks"/> and returns one line per check; a throwing check is a FAIL.
+        /// </summary>
+        public static string RunInGameTests(Type checks, bool log)
+        {
+            List<string> lines = new List<string>();
+            foreach (MethodInfo m in checks.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                         .Where(m => m.ReturnType == typeof(string) && m.GetParameters().Length == 0 && !m.IsSpecialName).OrderBy(m => m.MetadataToken))
+            {
+                string result;
+                try { result = (string)m.Invoke(null, null) ?? "FAIL: no result"; }
+                catch (TargetInvocationException e) { result = "FAIL: " + e.InnerException.GetType().Name + ": " + e.InnerException.Message; }
+                lines.Add(m.Name + ": " + result);
+                if (log) ModLog.Info("[selftest] " + m.Name + ": " + result);
+            }
+            return string.Join("\n", lines.ToArray());
+        }
+    }
+
+    public static class TestArena
+    {
+        /// <summary>Where the arena stands: away from the spawn so that tests find only what they place.</summary>
+        public static Vector3 Position = new Vector3(1000f, 0f, 1000f);
+
+        /// <summary>Finds the local player; defaults to the game's static Player.m_localPlayer, looked up by reflection.</summary>
+        public static Func<Component> FindPlayer = () =>
+        {
+            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                FieldInfo f = asm.GetType("Player", false)?.GetField("m_localPlayer", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null) return f.GetValue(null) as Component;
+            }
+            return null;
+        };
+
+        public static string MovePlayer()
+        {
+            Component player = FindPlayer != null ? FindPlayer() : null;
+            if (player == null) return "FAIL: no local player";
+            player.transform.position = Position;
+            return "PASS: player moved to the arena at " + Position;
+        }
+    }
+}
+
+namespace KydlCore.Features.Diagnostics.Contracts
+{
     /// <summary>The diagnostics harness: calls a [TestHook] method by its id, as the external test runner does.</summary>
     public static class TestHookRunner
     {
@@ -106,7 +164,7 @@ namespace KydlCore.Common
                 try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (Type t in types)
                     foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                        if (m.GetCustomAttribute<TestHookAttribute>()?.Id == id) return m;
+                        if (m.GetCustomAttribute<KydlCore.Common.TestHookAttribute>()?.Id == id) return m;
             }
             return null;
         }
@@ -124,51 +182,25 @@ namespace KydlCore.Common
             catch (TargetInvocationException e) { throw e.InnerException; }
         }
     }
+}
 
-    public static class TestLabSupport
+namespace KydlCore
+{
+    /// <summary>Runs when the library is loaded: KydlCore is itself a plug-in, so it appears among the loaded ones.</summary>
+    internal static class KydlCorePlugin
     {
-        /// <summary>
-        /// Runs each static check method (no parameters, returns "PASS: ..", "FAIL: .." or "SKIP: ..") of
-        /// <paramref name="checks"/> and returns one line per check; a throwing check is a FAIL.
-        /// </summary>
-        public static string RunInGameTests(Type checks, bool log)
-        {
-            List<string> lines = new List<string>();
-            foreach (MethodInfo m in checks.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                         .Where(m => m.ReturnType == typeof(string) && m.GetParameters().Length == 0 && !m.IsSpecialName))
-            {
-                string result;
-                try { result = (string)m.Invoke(null, null) ?? "FAIL: no result"; }
-                catch (TargetInvocationException e) { result = "FAIL: " + e.InnerException.GetType().Name + ": " + e.InnerException.Message; }
-                lines.Add(m.Name + ": " + result);
-                if (log) ModLog.Info("[selftest] " + m.Name + ": " + result);
-            }
-            return string.Join("\n", lines.ToArray());
-        }
-    }
+        internal const string Guid = "com.velvemex.KydlCore", Name = "KydlCore", Version = "1.2.3";
 
-    public static class TestArena
-    {
-        /// <summary>Where the arena stands: away from the spawn so that tests find only what they place.</summary>
-        public static Vector3 Position = new Vector3(1000f, 0f, 1000f);
-
-        public static string MovePlayer()
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Loaded()
         {
-            Player player = Player.m_localPlayer;
-            if (player == null) return "FAIL: no local player";
-            player.transform.position = Position;
-            return "PASS: player moved to the arena at " + Position;
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid)) BepInEx.Bootstrap.Chainloader.Register(Guid, Name, Version);
         }
     }
 }
 
-namespace KydlCore.Features.Diagnostics.Contracts
+namespace System.Runtime.CompilerServices
 {
-    /// <summary>Marks a static method the test harness can call by <see cref="Id"/>.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class TestHookAttribute : Attribute
-    {
-        public TestHookAttribute(string id) { Id = id; }
-        public string Id { get; }
-    }
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }

@@ -18,7 +18,8 @@ namespace KydlCore.Core
         bool Stop();
     }
 
-    public enum ResponseStatus { Success, NoChange, Failed }
+    /// <summary>Partial: some of the work was done, some failed. Only Success and NoChange count as success.</summary>
+    public enum ResponseStatus { Success, NoChange, Partial, Failed }
 
     public sealed class OperationResponse<T>
     {
@@ -26,7 +27,7 @@ namespace KydlCore.Core
         public ResponseStatus Status { get; }
         public T Value { get; }
         public string Reason { get; }
-        public bool IsSuccess { get { return Status != ResponseStatus.Failed; } }
+        public bool IsSuccess { get { return Status == ResponseStatus.Success || Status == ResponseStatus.NoChange; } }
         public override string ToString() { return Status + " (" + Value + ")" + (Reason.Length > 0 ? ": " + Reason : ""); }
     }
 
@@ -89,7 +90,7 @@ namespace KydlCore.Core
 
         private static OperationResponse<int> Result(int changed, List<string> failed)
         {
-            if (failed.Count > 0) return new OperationResponse<int>(ResponseStatus.Failed, changed, "failed: " + string.Join(", ", failed.ToArray()));
+            if (failed.Count > 0) return new OperationResponse<int>(changed > 0 ? ResponseStatus.Partial : ResponseStatus.Failed, changed, "failed: " + string.Join(", ", failed.ToArray()));
             return new OperationResponse<int>(changed > 0 ? ResponseStatus.Success : ResponseStatus.NoChange, changed, null);
         }
     }
@@ -192,36 +193,45 @@ namespace KydlCore.Features.Hub.Contracts
 namespace KydlCore.ServerSync
 {
     /// <summary>
-    /// One mod's server-decided settings. The server (or a single-player game) is the source of truth; a
-    /// client that is not an admin takes the values the server sends and its own changes are undone.
+    /// One mod's server-decided settings. The server (or a game with no server values) is the source of
+    /// truth; a client that is not an admin takes the values the server sends, and its own changes to
+    /// them are undone. Connect links a client's sync in-process and pushes the server's values to it,
+    /// now and on every later change on the server.
     /// </summary>
     public sealed class ConfigSync
     {
         private readonly List<ConfigEntryBase> _shared = new List<ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _serverValues = new Dictionary<ConfigDefinition, string>();
+        private readonly List<ConfigSync> _clients = new List<ConfigSync>();
+        private bool? _isServer, _isAdmin;
         private bool _applying;
 
-        internal ConfigSync(string name, string displayName, string version) { Name = name; DisplayName = displayName; CurrentVersion = version; }
+        public ConfigSync(string name, string displayName, string version) { Name = name; DisplayName = displayName; CurrentVersion = version; }
 
         public string Name { get; }
         public string DisplayName { get; }
         public string CurrentVersion { get; }
         public bool ModRequired { get; set; } = true;
 
-        /// <summary>This game hosts (or plays alone): its own values count.</summary>
-        public bool IsSourceOfTruth { get { return _serverValues.Count == 0 || IsAdmin; } }
-        /// <summary>Set by the connection when the server names this client an admin.</summary>
-        public bool IsAdmin { get; set; }
+        /// <summary>This game is the server; defaults to KyNetwork.IsServer.</summary>
+        public bool IsServer { get { return _isServer ?? KyNetwork.IsServer; } set { _isServer = value; } }
+        /// <summary>The server named this client an admin; defaults to KyNetwork.IsAdmin.</summary>
+        public bool IsAdmin { get { return _isAdmin ?? KyNetwork.IsAdmin; } set { _isAdmin = value; } }
+        /// <summary>Local values count: the server, an admin, or no server values received.</summary>
+        public bool IsSourceOfTruth { get { return IsServer || IsAdmin || _serverValues.Count == 0; } }
+        /// <summary>Server values are in force and local changes to shared entries are undone.</summary>
+        public bool IsLocked { get { return !IsSourceOfTruth; } }
         public IList<ConfigEntryBase> SharedEntries { get { return _shared; } }
 
         internal void Add(ConfigEntryBase entry)
         {
-            if (_shared.Contains(entry)) return;
+            if (entry == null || _shared.Contains(entry)) return;
             _shared.Add(entry);
             entry.ConfigFile.SettingChanged += (s, e) =>
             {
-                if (_applying || e.ChangedSetting != entry || IsSourceOfTruth) return;
-                if (_serverValues.TryGetValue(entry.Definition, out string server)) Apply(entry, server);
+                if (_applying || e.ChangedSetting != entry) return;
+                if (!IsSourceOfTruth && _serverValues.TryGetValue(entry.Definition, out string server)) { Apply(entry, server); return; }
+                foreach (ConfigSync c in _clients.ToArray()) c.ReceiveFromServer(new Dictionary<ConfigDefinition, string> { { entry.Definition, entry.GetSerializedValue() } });
             };
         }
 
@@ -231,16 +241,26 @@ namespace KydlCore.ServerSync
             return _shared.ToDictionary(e => e.Definition, e => e.GetSerializedValue());
         }
 
-        /// <summary>Called on a client as the server's values arrive; they replace the local ones.</summary>
+        /// <summary>Called on a client as the server's values arrive; they replace the local ones unless this is the server.</summary>
         public void ReceiveFromServer(IDictionary<ConfigDefinition, string> values)
         {
+            if (IsServer) return;
             foreach (KeyValuePair<ConfigDefinition, string> pair in values) _serverValues[pair.Key] = pair.Value;
             foreach (ConfigEntryBase entry in _shared)
-                if (_serverValues.TryGetValue(entry.Definition, out string v)) Apply(entry, v);
+                if (values.TryGetValue(entry.Definition, out string v)) Apply(entry, v);
         }
 
-        /// <summary>Back to the local values' rule, as on leaving the server.</summary>
+        /// <summary>In-process link: this (server) sync pushes its values to the client now and on each change.</summary>
+        public void Connect(ConfigSync client)
+        {
+            if (client == null || client == this || _clients.Contains(client)) return;
+            _clients.Add(client);
+            client.ReceiveFromServer(Values());
+        }
+
+        /// <summary>Back to the local values' rule, as on leaving the server (the values taken over stay).</summary>
         public void Disconnect() { _serverValues.Clear(); }
+        public void Disconnect(ConfigSync client) { if (_clients.Remove(client)) client.Disconnect(); }
 
         private void Apply(ConfigEntryBase entry, string value)
         {
@@ -251,7 +271,21 @@ namespace KydlCore.ServerSync
 
     public static class KyNetwork
     {
-        public static ConfigSync Register(string name, string displayName, string version) { return new ConfigSync(name, displayName, version); }
+        /// <summary>Whether this game is the server (hosting or dedicated), and whether the local player is an admin.</summary>
+        public static bool IsServer { get; set; }
+        public static bool IsAdmin { get; set; }
+
+        private static readonly Dictionary<string, ConfigSync> Syncs = new Dictionary<string, ConfigSync>();
+
+        /// <summary>The mod's sync by name; registering a name again returns the same one.</summary>
+        public static ConfigSync Register(string name, string displayName, string version)
+        {
+            lock (Syncs)
+            {
+                if (!Syncs.TryGetValue(name, out ConfigSync sync)) Syncs[name] = sync = new ConfigSync(name, displayName, version);
+                return sync;
+            }
+        }
 
         public static ConfigEntry<T> Share<T>(ConfigSync sync, ConfigEntry<T> entry) { sync.Add(entry); return entry; }
 
@@ -262,5 +296,8 @@ namespace KydlCore.ServerSync
             foreach (ConfigDefinition key in config.Keys.ToList()) { sync.Add(config[key]); n++; }
             return n;
         }
+
+        /// <summary>In-process push of the server sync's values to a client sync (see ConfigSync.Connect).</summary>
+        public static void Push(ConfigSync server, ConfigSync client) { client.ReceiveFromServer(server.Values()); }
     }
 }

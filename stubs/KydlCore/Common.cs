@@ -153,6 +153,17 @@ namespace KydlCore.Common
 
 namespace KydlCore.Features.Diagnostics.Contracts
 {
+    /// <summary>Keeps the latest status of tracked objects; the status text is read when the recording is taken.</summary>
+    public static class FlightRecorder
+    {
+        private static readonly Dictionary<string, Func<string>> Tracks = new Dictionary<string, Func<string>>();
+
+        public static void Track(Component owner, string label, Func<string> status)
+        {
+            Tracks[(owner != null ? owner.name : "none") + "/" + label] = status;
+        }
+    }
+
     /// <summary>The diagnostics harness: calls a [TestHook] method by its id, as the external test runner does.</summary>
     public static class TestHookRunner
     {

@@ -1,0 +1,32 @@
+// Starts the plug-in the way the loader does: a fresh config folder, a log capture, then AddComponent.
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using CargoToGo.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CargoToGo.Tests
+{
+    internal static class Loader
+    {
+        internal static readonly List<string> Lines = new List<string>();
+
+        static Loader() { BepInEx.Logging.Logger.LogEvent += (s, e) => { lock (Lines) Lines.Add(e.Data?.ToString()); }; }
+
+        /// <summary>Starts the plug-in with the given .cfg text (DebugLog on unless the text says otherwise).</summary>
+        internal static CargoToGoPlugin Start(string cfg = "[DebugLog]\nEnable = true\n")
+        {
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cargotogo-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.velvemex.CargoToGo.cfg"), cfg);
+            lock (Lines) Lines.Clear();
+            return new GameObject("BepInEx_Manager").AddComponent<CargoToGoPlugin>();
+        }
+
+        internal static bool Logged(string part) { lock (Lines) return Lines.Exists(l => l != null && l.Contains(part)); }
+    }
+}

@@ -19,7 +19,8 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    protected override void OnCloned() { m_itemData = m_itemData.Clone(); }
+    // Instantiate copies the serialized item data, shared data included, as Unity does.
+    protected override void OnCloned() { m_itemData = m_itemData.Clone(); m_itemData.m_shared = m_itemData.m_shared.Copy(); }
 
     /// <summary>Spawns a copy of the item's drop prefab (or a bare object) holding <paramref name="amount"/> of it.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -74,6 +75,7 @@ public class ItemDrop : MonoBehaviour
         public bool m_canBeReparied = true;
         public PieceTable m_buildPieces;
         public string m_dlc = "";
+        internal SharedData Copy() { return (SharedData)MemberwiseClone(); }
     }
     }
 }

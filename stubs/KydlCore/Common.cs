@@ -171,6 +171,7 @@ namespace KydlCore.Features.Diagnostics.Contracts
         {
             foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
             {
+                if (!asm.GetReferencedAssemblies().Any(a => a.Name == "KydlCore")) continue;
                 Type[] types;
                 try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (Type t in types)

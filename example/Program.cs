@@ -1,13 +1,18 @@
 // Starts the plug-in as the BepInEx loader does (the stand-ins in stubs/ play the game and the
 // loader): the plug-in wakes first, then the world loads, a few frames run, one setting changes
-// and the plug-in is destroyed. Settings are written under BepInEx/config in the temp folder.
+// and the plug-in is destroyed. Settings go to a fresh BepInEx/config folder in the temp folder,
+// with the debug log switched on so that the plug-in's start-up lines show.
 using System;
+using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CargoToGo.Bootstrap;
 using CargoToGo.Example;
 using UnityEngine;
 
+Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "BepInEx-" + Path.GetRandomFileName(), "config");
+Directory.CreateDirectory(Paths.ConfigPath);
+File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.velvemex.CargoToGo.cfg"), "[DebugLog]\nEnable = true\n");
 Console.WriteLine("Config folder: " + Paths.ConfigPath);
 GameObject manager = new GameObject("BepInEx_Manager");
 CargoToGoPlugin plugin = manager.AddComponent<CargoToGoPlugin>();

@@ -32,8 +32,11 @@ namespace CargoToGo.Example
 
             Player player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = player;
-            Container chest = new GameObject("piece_chest_wood").AddComponent<Container>();
+            GameObject chest = new GameObject("piece_chest_wood");
             chest.transform.position = new Vector3(3f, 0f, 0f);
+            chest.AddComponent<ZNetView>();
+            chest.AddComponent<Collider>();
+            chest.AddComponent<Container>();
             return player;
         }
 

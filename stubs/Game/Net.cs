@@ -214,6 +214,7 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name)
     {
         if (m_namedPrefabs.TryGetValue(name, out GameObject p)) return p;
-        return m_prefabs.FirstOrDefault(g => g != null && g.name == name);
+        // Item prefabs are network objects too: the scene knows the ObjectDB's items by name.
+        return m_prefabs.FirstOrDefault(g => g != null && g.name == name) ?? ObjectDB.instance?.GetItemPrefab(name);
     }
 }

@@ -19,7 +19,13 @@ namespace UnityEngine
         private readonly int _id = _nextId++;
         internal bool _destroyed;
 
-        public string name { get; set; } = "";
+        private string _name = "";
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public string name
+        {
+            get { return this is Component c && !ReferenceEquals(c.gameObject, null) ? c.gameObject.name : _name; }
+            set { if (this is Component c && !ReferenceEquals(c.gameObject, null)) c.gameObject.name = value; else _name = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() { return _id; }

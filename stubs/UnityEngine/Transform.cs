@@ -7,8 +7,10 @@ namespace UnityEngine
 {
     public partial class Transform : Component, IEnumerable
     {
-        internal readonly List<Transform> Children = new List<Transform>();
+        internal List<Transform> Children = new List<Transform>();
         private Transform _parent;
+        /// <summary>A copy starts with no parent and no children; Instantiate places it and copies the children.</summary>
+        protected override void OnCloned() { Children = new List<Transform>(); _parent = null; }
 
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;

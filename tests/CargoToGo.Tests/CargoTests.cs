@@ -127,5 +127,48 @@ namespace CargoToGo.Tests
             Assert.Equal(1, Count(inv, "CC_Cargo_wood_wall"));
             Assert.NotEmpty(player.Messages);
         }
+        [Fact]
+        public void A_shortfall_during_withdrawal_rolls_the_pack_back()
+        {
+            Player player = Begin();
+            Inventory inv = player.GetInventory();
+            Give(inv, "Wood", 3);
+            ItemDrop wood = World.Prefabs["Wood"].GetComponent<ItemDrop>();
+            PieceOf("wood_wall").m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 }, new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
+            Pack("wood_wall");
+            Assert.Equal(0, Count(inv, "CC_Cargo_wood_wall"));
+            Assert.Equal(3, Count(inv, "Wood"));
+            Assert.True(Loader.Logged("pack rolled back"));
+        }
+
+        [Fact]
+        public void ContainersFirst_decides_whether_the_chest_or_the_player_pays()
+        {
+            foreach (bool chestFirst in new[] { true, false })
+            {
+                Player player = Begin("[Containers]\nContainersFirst = " + chestFirst.ToString().ToLowerInvariant() + "\n");
+                Give(player.GetInventory(), "Wood", 2);
+                Give(Chest(), "Wood", 2);
+                Pack("wood_wall");
+                Assert.Equal(chestFirst ? 2 : 0, Count(player.GetInventory(), "Wood"));
+                Assert.Equal(chestFirst ? 0 : 2, Count(Chest(), "Wood"));
+            }
+        }
+
+        [Fact]
+        public void Repack_is_refused_when_the_cargo_has_no_room()
+        {
+            Player player = Begin("[Repack]\nAnyPiece = true\n");
+            Inventory inv = player.GetInventory();
+            Piece placed = Object.Instantiate(PieceOf("stone_floor"), Vector3.zero, Quaternion.identity);
+            while (inv.GetEmptySlots() > 0) Give(inv, "Hammer", 1);
+            player.SetHoveringPiece(placed);
+            Chord(true, false);
+            Assert.False(player.RemovePiece());
+            Chord(false, false);
+            Assert.False(placed == null);
+            Assert.Equal(0, Count(inv, "CC_Cargo_stone_floor"));
+            Assert.NotEmpty(player.Messages);
+        }
     }
 }

@@ -17,9 +17,10 @@ namespace CargoToGo.Tests
 
         static Loader() { BepInEx.Logging.Logger.LogEvent += (s, e) => { lock (Lines) Lines.Add(e.Data?.ToString()); }; }
 
-        /// <summary>Starts the plug-in with the given .cfg text (DebugLog on unless the text says otherwise).</summary>
+        /// <summary>Clears the world left by an earlier test and starts the plug-in with the given .cfg text (DebugLog on unless the text says otherwise).</summary>
         internal static CargoToGoPlugin Start(string cfg = "[DebugLog]\nEnable = true\n")
         {
+            EngineLoop.Reset();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cargotogo-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.velvemex.CargoToGo.cfg"), cfg);

@@ -1,8 +1,10 @@
 // The game's part of the start: the world stand-in the plug-in finds when it runs. Item prefabs
 // (Wood, Stone, the CargoCrate and a Hammer whose piece table holds two pieces with build
-// requirements) in ObjectDB and ZNetScene, a local Player with an inventory and a chest nearby.
+// requirements) in ObjectDB and ZNetScene, a local Player with an inventory, a chest nearby and
+// the HUD with its key hint bar and a build menu of four tabs.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace CargoToGo.Example
 {
@@ -37,7 +39,36 @@ namespace CargoToGo.Example
             chest.AddComponent<ZNetView>();
             chest.AddComponent<Collider>();
             chest.AddComponent<Container>();
+            Hud(table);
             return player;
+        }
+
+        private static void Hud(PieceTable table)
+        {
+            GameObject hud = new GameObject("hud");
+            hud.SetActive(false);
+            hud.AddComponent<Hud>();
+            hud.AddComponent<KeyHints>();
+            TabHandler handler = hud.AddComponent<TabHandler>();
+            BuildUi menu = hud.AddComponent<BuildUi>();
+            RectTransform strip = (RectTransform)new GameObject("TabContainer", typeof(RectTransform)).transform;
+            strip.SetParent(hud.transform, false);
+            List<IPieceList> lists = new List<IPieceList>();
+            List<Button> buttons = new List<Button>();
+            foreach (string name in new[] { "Misc", "Crafting", "Building", "Furniture" })
+            {
+                GameObject tab = new GameObject(name, typeof(RectTransform));
+                tab.transform.SetParent(strip, false);
+                GameObject label = new GameObject("Text");
+                label.transform.SetParent(tab.transform, false);
+                label.AddComponent<Text>().text = name;
+                new GameObject("Selected").transform.SetParent(tab.transform, false);
+                buttons.Add(tab.AddComponent<Button>());
+                lists.Add(new PieceCategoryList { DisplayName = name });
+                handler.m_tabs.Add(new TabHandler.Tab { m_button = buttons[buttons.Count - 1] });
+            }
+            menu.Setup(lists, buttons, strip, handler, table);
+            hud.SetActive(true);
         }
 
         private static ItemDrop Item(GameObject holder, string name, string token, int stack, float weight)

@@ -42,7 +42,20 @@ public class KeyHints : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (m_buildHints == null) { m_buildHints = new GameObject("BuildHints"); m_buildHints.transform.SetParent(transform, false); }
+        if (m_buildHints != null) return;
+        // The build bar holds one hint: a label and a key text on a chip image.
+        m_buildHints = new GameObject("BuildHints");
+        m_buildHints.transform.SetParent(transform, false);
+        GameObject hint = new GameObject("Place");
+        hint.transform.SetParent(m_buildHints.transform, false);
+        GameObject label = new GameObject("Label");
+        label.transform.SetParent(hint.transform, false);
+        label.AddComponent<TMPro.TextMeshProUGUI>().text = "Place";
+        GameObject chip = new GameObject("Key");
+        chip.transform.SetParent(hint.transform, false);
+        chip.transform.position = new Vector3(50f, 0f, 0f);
+        chip.AddComponent<Image>();
+        chip.AddComponent<TMPro.TextMeshProUGUI>().text = "Mouse0";
     }
     private void Update() { UpdateHints(); }
 
@@ -97,6 +110,23 @@ public interface IPieceList
     int GetTagIdByIndex(int index);
     void UpdateAvailableTags(PieceTable pieceTable);
     void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut);
+}
+
+/// <summary>A build-menu tab's list: every available piece of the table.</summary>
+public class PieceCategoryList : IPieceList
+{
+    public string DisplayName { get; set; } = "Misc";
+    public bool ShowTags { get { return false; } }
+    public bool CanCustomizeTags { get { return false; } }
+    public int TagCount { get { return 0; } }
+    public int TagSeparatorIndex { get { return -1; } }
+    public string GetTagDisplayName(int index) { return ""; }
+    public int GetTagIdByIndex(int index) { return -1; }
+    public void UpdateAvailableTags(PieceTable pieceTable) { }
+    public void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut)
+    {
+        if (pieceTable != null) foreach (Piece p in pieceTable.m_availablePieces) resultOut.Add(p);
+    }
 }
 
 public class TabHandler : MonoBehaviour

@@ -45,8 +45,8 @@ namespace UnityEngine.UI
         public partial class ButtonClickedEvent : UnityEvent { }
         private ButtonClickedEvent _onClick = new ButtonClickedEvent();
         public ButtonClickedEvent onClick { get { return _onClick; } set { _onClick = value; } }
-        // A clone gets its own listeners list, starting from the original's.
-        protected override void OnCloned() { }
+        // A clone gets its own listeners list: runtime listeners are not copied, as in Unity.
+        protected override void OnCloned() { _onClick = new ButtonClickedEvent(); }
     }
 
     public partial class RectOffset

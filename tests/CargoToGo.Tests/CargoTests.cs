@@ -13,7 +13,6 @@ namespace CargoToGo.Tests
         {
             Loader.Start(cfg);
             Player player = World.Build();
-            new GameObject("_GameMain").AddComponent<Hud>();
             EngineLoop.Tick(1f);
             return player;
         }

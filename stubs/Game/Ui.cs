@@ -44,14 +44,14 @@ public class KeyHints : MonoBehaviour
         instance = this;
         if (m_buildHints != null) return;
         // The build bar holds one hint: a label and a key text on a chip image.
-        m_buildHints = new GameObject("BuildHints");
+        m_buildHints = new GameObject("BuildHints", typeof(RectTransform));
         m_buildHints.transform.SetParent(transform, false);
-        GameObject hint = new GameObject("Place");
+        GameObject hint = new GameObject("Place", typeof(RectTransform));
         hint.transform.SetParent(m_buildHints.transform, false);
-        GameObject label = new GameObject("Label");
+        GameObject label = new GameObject("Label", typeof(RectTransform));
         label.transform.SetParent(hint.transform, false);
         label.AddComponent<TMPro.TextMeshProUGUI>().text = "Place";
-        GameObject chip = new GameObject("Key");
+        GameObject chip = new GameObject("Key", typeof(RectTransform));
         chip.transform.SetParent(hint.transform, false);
         chip.transform.position = new Vector3(50f, 0f, 0f);
         chip.AddComponent<Image>();

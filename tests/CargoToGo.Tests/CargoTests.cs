@@ -9,7 +9,7 @@ namespace CargoToGo.Tests
 {
     public class CargoTests
     {
-        private static Player Begin(string cfg = "[DebugLog]\nEnable = true\n")
+        internal static Player Begin(string cfg = "[DebugLog]\nEnable = true\n")
         {
             Loader.Start(cfg);
             Player player = World.Build();
@@ -17,7 +17,7 @@ namespace CargoToGo.Tests
             return player;
         }
 
-        private static void Give(Inventory inv, string prefab, int n)
+        internal static void Give(Inventory inv, string prefab, int n)
         {
             ItemDrop.ItemData data = World.Prefabs[prefab].GetComponent<ItemDrop>().m_itemData.Clone();
             data.m_stack = n;
@@ -35,7 +35,7 @@ namespace CargoToGo.Tests
             Input.SetKey(KeyCode.LeftControl, ctrl);
         }
 
-        private static void Pack(string piece)
+        internal static void Pack(string piece)
         {
             Chord(true, true);
             Hud.instance.OnLeftClickPiece(PieceOf(piece));

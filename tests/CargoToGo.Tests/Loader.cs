@@ -21,6 +21,8 @@ namespace CargoToGo.Tests
         internal static CargoToGoPlugin Start(string cfg = "[DebugLog]\nEnable = true\n")
         {
             EngineLoop.Reset();
+            // A game process patches once; each test is a fresh process, so the last test's patches go.
+            new HarmonyLib.Harmony(CargoToGoPlugin.ModGuid).UnpatchAll(CargoToGoPlugin.ModGuid);
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cargotogo-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.velvemex.CargoToGo.cfg"), cfg);

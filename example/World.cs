@@ -1,7 +1,7 @@
 // The game's part of the start: the world stand-in the plug-in finds when it runs. Item prefabs
 // (Wood, Stone, the CargoCrate and a Hammer whose piece table holds two pieces with build
 // requirements) in ObjectDB and ZNetScene, a local Player with an inventory, a chest nearby and
-// the HUD with its key hint bar and a build menu of four tabs.
+// the HUD with its key hint bar and a build menu of four tabs; the game hosts (ZNet as server) with routed RPCs.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -30,7 +30,9 @@ namespace CargoToGo.Example
             db.SetActive(false);
             db.AddComponent<ObjectDB>().m_items.AddRange(new[] { Prefabs["Wood"], Prefabs["Stone"], Prefabs["CargoCrate"], Prefabs["Hammer"] });
             db.AddComponent<ZNetScene>().m_prefabs.AddRange(Prefabs.Values);
+            db.AddComponent<ZNet>();
             db.SetActive(true);
+            new ZRoutedRpc(true);
 
             Player player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = player;

@@ -164,13 +164,37 @@ public class ZNet : MonoBehaviour
     public bool LocalPlayerIsAdminOrHost() { return m_isServer || m_adminList.Contains(m_localUserId); }
 }
 
-/// <summary>Routed RPCs delivered in process: a call runs every handler registered under its name.</summary>
+/// <summary>
+/// Routed RPCs delivered in process: a call runs the handler registered under its name on each
+/// targeted peer, with that peer made current while it runs. With no peers added, the game itself
+/// is the only peer.
+/// </summary>
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
 
+    /// <summary>One game on the network: its id, its ZNet and its local player.</summary>
+    public class Peer
+    {
+        public long m_uid;
+        public ZNet m_znet;
+        public Player m_player;
+
+        /// <summary>Runs <paramref name="action"/> as this peer, then puts the caller's game back.</summary>
+        public void Run(Action action)
+        {
+            long uid = ZNet.GetUID();
+            ZNet net = ZNet.instance;
+            Player player = Player.m_localPlayer;
+            ZNet.SetUID(m_uid); ZNet.instance = m_znet; Player.m_localPlayer = m_player;
+            try { action(); }
+            finally { ZNet.SetUID(uid); ZNet.instance = net; Player.m_localPlayer = player; }
+        }
+    }
+
     private readonly Dictionary<string, Action<long, ZPackage>> m_functions = new Dictionary<string, Action<long, ZPackage>>();
+    public readonly List<Peer> m_peers = new List<Peer>();
     /// <summary>Every routed call (target, method), newest last.</summary>
     public readonly List<KeyValuePair<long, string>> Sent = new List<KeyValuePair<long, string>>();
 
@@ -183,16 +207,21 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(Everybody, methodName, parameters); }
 
-    /// <summary>Serialises the arguments and hands them to the handler as coming from this peer.</summary>
+    /// <summary>Serialises the arguments and hands them to each targeted peer's handler as coming from the current peer.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         Sent.Add(new KeyValuePair<long, string>(targetPeerID, methodName));
-        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
         if (!m_functions.TryGetValue(methodName, out Action<long, ZPackage> f)) return;
-        ZPackage pkg = new ZPackage();
-        foreach (object o in parameters) pkg.WriteObject(o);
-        pkg.SetPos(0);
-        f(ZNet.GetUID(), pkg);
+        long sender = ZNet.GetUID();
+        List<Peer> peers = m_peers.Count > 0 ? m_peers.ToList()
+            : new List<Peer> { new Peer { m_uid = sender, m_znet = ZNet.instance, m_player = Player.m_localPlayer } };
+        foreach (Peer peer in peers.Where(p => targetPeerID == Everybody || p.m_uid == targetPeerID))
+        {
+            ZPackage pkg = new ZPackage();
+            foreach (object o in parameters) pkg.WriteObject(o);
+            pkg.SetPos(0);
+            peer.Run(() => f(sender, pkg));
+        }
     }
 }
 

@@ -213,7 +213,7 @@ public class ZRoutedRpc
         Sent.Add(new KeyValuePair<long, string>(targetPeerID, methodName));
         if (!m_functions.TryGetValue(methodName, out Action<long, ZPackage> f)) return;
         long sender = ZNet.GetUID();
-        List<Peer> peers = m_peers.Count > 0 ? m_peers.ToList()
+        IEnumerable<Peer> peers = m_peers.Count > 0 ? m_peers
             : new List<Peer> { new Peer { m_uid = sender, m_znet = ZNet.instance, m_player = Player.m_localPlayer } };
         foreach (Peer peer in peers.Where(p => targetPeerID == Everybody || p.m_uid == targetPeerID))
         {

@@ -22,9 +22,7 @@ namespace CargoToGo.Tests
             ZRoutedRpc.Peer[] peers = { new ZRoutedRpc.Peer { m_uid = 1, m_znet = hostNet, m_player = host }, Client(2, "Bjorn"), Client(3, "Astrid") };
             ZNet.instance = hostNet;
             Player.m_localPlayer = host;
-            ItemDrop.ItemData floor = ZNetScene.instance.GetPrefab("CC_Cargo_stone_floor").GetComponent<ItemDrop>().m_itemData.Clone();
-            floor.m_stack = 2;
-            peers[1].Run(() => Assert.True(peers[1].m_player.GetInventory().AddItem(floor)));
+            peers[1].Run(() => CargoTests.Give(peers[1].m_player.GetInventory(), "CC_Cargo_stone_floor", 2));
             foreach (ZRoutedRpc.Peer p in peers)
             {
                 ZRoutedRpc.instance.m_peers.Add(p);

@@ -37,8 +37,7 @@ namespace CargoToGo.Tests
         [Fact]
         public void The_key_hint_row_shows_in_build_mode_and_hides_when_switched_off()
         {
-            var plugin = Loader.Start();
-            Player player = World.Build();
+            Player player = CargoTests.Begin();
             player.SetSelectedPiece(World.Prefabs["wood_wall"].GetComponent<Piece>());
             EngineLoop.Tick();
             GameObject row = GameObject.Find("CargoToGoHints");
@@ -46,7 +45,7 @@ namespace CargoToGo.Tests
             string[] texts = row.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
             Assert.Contains(texts, t => t.Contains("Ctrl") && t.Contains("Alt"));
 
-            plugin.Config["General", "Enable Key Hints"].BoxedValue = false;
+            Object.FindObjectOfType<CargoToGo.Bootstrap.CargoToGoPlugin>().Config["General", "Enable Key Hints"].BoxedValue = false;
             EngineLoop.Tick();
             Assert.False(row.activeSelf);
         }

@@ -19,7 +19,7 @@ namespace CargoToGo.Tests
 
         internal static void Give(Inventory inv, string prefab, int n)
         {
-            ItemDrop.ItemData data = World.Prefabs[prefab].GetComponent<ItemDrop>().m_itemData.Clone();
+            ItemDrop.ItemData data = ZNetScene.instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
             data.m_stack = n;
             Assert.True(inv.AddItem(data));
         }

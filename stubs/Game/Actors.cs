@@ -267,10 +267,12 @@ public class Player : Humanoid
     {
         if (m_inventory.GetAllItems().Count == 0) return;
         GameObject go = new GameObject("Player_tombstone");
+        go.SetActive(false); // the container makes its inventory on waking, so it is sized first
         go.transform.position = transform.position;
         go.AddComponent<ZNetView>();
         Container c = go.AddComponent<Container>();
         c.m_width = m_inventory.GetWidth(); c.m_height = m_inventory.GetHeight();
+        go.SetActive(true);
         c.GetInventory().MoveAll(m_inventory);
         c.Save();
         go.AddComponent<TombStone>().Setup(GetPlayerName(), GetPlayerID());

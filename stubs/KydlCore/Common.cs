@@ -181,14 +181,14 @@ namespace KydlCore.Features.Diagnostics.Contracts
             return null;
         }
 
-        /// <summary>Runs the hook with its arguments given as text and converted to the parameter types.</summary>
-        public static object Call(string id, params string[] args)
+        /// <summary>Runs the hook; an argument that already has its parameter's type goes as it is, text is converted to it.</summary>
+        public static object Call(string id, params object[] args)
         {
             MethodInfo m = Find(id) ?? throw new ArgumentException("no test hook " + id);
             ParameterInfo[] ps = m.GetParameters();
             object[] values = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
-                values[i] = i < args.Length ? Convert.ChangeType(args[i], ps[i].ParameterType, CultureInfo.InvariantCulture)
+                values[i] = i < args.Length ? ps[i].ParameterType.IsInstanceOfType(args[i]) ? args[i] : Convert.ChangeType(args[i], ps[i].ParameterType, CultureInfo.InvariantCulture)
                     : ps[i].HasDefaultValue ? ps[i].DefaultValue : null;
             try { return m.Invoke(null, values); }
             catch (TargetInvocationException e) { throw e.InnerException; }

@@ -2,6 +2,7 @@
 using System.Linq;
 using CargoToGo.Example;
 using HarmonyLib;
+using KydlCore.Features.Diagnostics.Contracts;
 using UnityEngine;
 using Xunit;
 
@@ -9,9 +10,9 @@ namespace CargoToGo.Tests
 {
     public class CargoTests
     {
-        internal static Player Begin(string cfg = "[DebugLog]\nEnable = true\n")
+        internal static Player Begin(string cfg = "[DebugLog]\nEnable = true\n", bool azu = false)
         {
-            Loader.Start(cfg);
+            Loader.Start(cfg, azu);
             Player player = World.Build();
             EngineLoop.Tick(1f);
             return player;
@@ -43,7 +44,9 @@ namespace CargoToGo.Tests
             EngineLoop.Tick(1f);
         }
 
-        private static Inventory Chest() => Object.FindObjectsByType<Container>(FindObjectsSortMode.None).First(c => c.name == "piece_chest_wood").GetInventory();
+        private static GameObject ChestObject() => Object.FindObjectsByType<Container>(FindObjectsSortMode.None).First(c => c.name == "piece_chest_wood").gameObject;
+
+        private static Inventory Chest() => ChestObject().GetComponent<Container>().GetInventory();
 
         [Fact]
         public void Make_adds_one_cargo_per_piece_with_its_weight()
@@ -61,14 +64,15 @@ namespace CargoToGo.Tests
         {
             Player player = Begin();
             Inventory inv = player.GetInventory();
-            Give(inv, "Wood", 3);
-            Give(Chest(), "Stone", 4);
+            Give(inv, "Wood", 2);
+            Assert.Equal("stored 2 stack(s)", TestHookRunner.Call("CargoToGo.materialsInto", "stone_floor", ChestObject()));
+            Assert.Equal(5, TestHookRunner.Call("CargoToGo.storageItems", ChestObject()));
             Pack("wood_wall");
             Pack("stone_floor");
             Assert.Equal(1, Count(inv, "CC_Cargo_wood_wall"));
             Assert.Equal(1, Count(inv, "CC_Cargo_stone_floor"));
             Assert.Equal(0, Count(inv, "Wood"));
-            Assert.Equal(0, Count(Chest(), "Stone"));
+            Assert.Equal(0, TestHookRunner.Call("CargoToGo.storageItems", ChestObject()));
         }
 
         [Fact]
@@ -151,6 +155,19 @@ namespace CargoToGo.Tests
                 Pack("wood_wall");
                 Assert.Equal(chestFirst ? 2 : 0, Count(player.GetInventory(), "Wood"));
                 Assert.Equal(chestFirst ? 0 : 2, Count(Chest(), "Wood"));
+            }
+        }
+
+        [Fact]
+        public void AzuCraftyBoxes_chests_beyond_the_range_pay_only_when_used()
+        {
+            foreach (bool useAzu in new[] { true, false })
+            {
+                Player player = Begin("[Containers]\nRange = 2\nUseAzuCraftyBoxes = " + useAzu.ToString().ToLowerInvariant() + "\n", azu: true);
+                Give(Chest(), "Wood", 2);
+                Pack("wood_wall");
+                Assert.Equal(useAzu ? 1 : 0, Count(player.GetInventory(), "CC_Cargo_wood_wall"));
+                Assert.Equal(useAzu ? 0 : 2, Count(Chest(), "Wood"));
             }
         }
 

@@ -1,5 +1,7 @@
 // The gravestone job: cargos carried at death are counted into the new grave, through the test hooks.
 using KydlCore.Features.Diagnostics.Contracts;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace CargoToGo.Tests
@@ -14,8 +16,11 @@ namespace CargoToGo.Tests
             CargoTests.Give(player.GetInventory(), "Stone", 4);
             CargoTests.Pack("wood_wall");
             CargoTests.Pack("stone_floor");
+            for (int i = 0; i < 6; i++) CargoTests.Give(player.GetInventory(), "Hammer", 1);
 
             Assert.Equal("cargos in grave 2, in inventory 0", TestHookRunner.Call("CargoToGo.makeGrave"));
+            Assert.Empty(player.GetInventory().GetAllItems());
+            Assert.Equal(8, TestHookRunner.Call("CargoToGo.storageItems", Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single().gameObject));
             Assert.True(Loader.Logged("2 cargo(s) moved to the gravestone"));
             Assert.Equal(2, TestHookRunner.Call("CargoToGo.reloadGrave"));
             Assert.False((bool)TestHookRunner.Call("CargoToGo.dropFromGrave"));

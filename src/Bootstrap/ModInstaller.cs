@@ -70,7 +70,7 @@ namespace CargoToGo.Bootstrap
             // Short-circuit evaluation: if the page or any feature failed, Refresh is never called
             // and Install returns false.
             bool result = ok && defaults && this.Refresh();
-            if (RuleLog.IsOn()) ModLog.Every("ModInstaller.Install:32", 2.0, "ModInstaller.Install: returns " + result + " (line 32)");
+            if (RuleLog.IsOn()) ModLog.Every("ModInstaller.Install:32", RuleLog.StatusSeconds, "ModInstaller.Install: returns " + result + " (line 32)");
             return result;
         }
 

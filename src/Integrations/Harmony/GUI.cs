@@ -46,7 +46,7 @@ namespace CargoToGo.Integrations.Harmony
         internal static void Postfix(BuildUi __instance)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every("BuildUi_Update.Postfix", 2, "BuildUi.Update postfix: Cargos tab tick (build menu " + (__instance?.name) + ")");
+                RuleLog.Every("BuildUi_Update.Postfix", RuleLog.StatusSeconds, "BuildUi.Update postfix: Cargos tab tick (build menu " + (__instance?.name) + ")");
             CargoTab.Tick(__instance);
         }
     }
@@ -89,7 +89,7 @@ namespace CargoToGo.Integrations.Harmony
             Rules.AllowDepth++;
             __state = true;
             if (RuleLog.IsOn())
-                RuleLog.Every("Gravestone.AllowPrefix", 2, $"Gravestone prefix: cargo moves allowed, depth {Rules.AllowDepth}");
+                RuleLog.Every("Gravestone.AllowPrefix", RuleLog.StatusSeconds, $"Gravestone prefix: cargo moves allowed, depth {Rules.AllowDepth}");
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace CargoToGo.Integrations.Harmony
         {
             if (__state) Rules.AllowDepth--;
             if (RuleLog.IsOn())
-                RuleLog.Every("Gravestone.AllowFinalizer", 2, $"Gravestone finalizer: state {__state}, allow depth back to {Rules.AllowDepth}");
+                RuleLog.Every("Gravestone.AllowFinalizer", RuleLog.StatusSeconds, $"Gravestone finalizer: state {__state}, allow depth back to {Rules.AllowDepth}");
         }
     }
 
@@ -113,13 +113,13 @@ namespace CargoToGo.Integrations.Harmony
             // whether or not CreateTombStone threw.
             __state = GravestoneTracker.Begin(__instance);
             if (RuleLog.IsOn())
-                RuleLog.Every("Gravestone.DeathPrefix", 2, $"Gravestone death prefix: player {__instance?.GetPlayerName()}, tracking {__state}");
+                RuleLog.Every("Gravestone.DeathPrefix", RuleLog.StatusSeconds, $"Gravestone death prefix: player {__instance?.GetPlayerName()}, tracking {__state}");
         }
 
         internal static void Finalizer(Player __instance, bool __state)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every("Gravestone.DeathFinalizer", 2, $"Gravestone death finalizer: player {__instance?.GetPlayerName()}, tracking {__state}");
+                RuleLog.Every("Gravestone.DeathFinalizer", RuleLog.StatusSeconds, $"Gravestone death finalizer: player {__instance?.GetPlayerName()}, tracking {__state}");
             GravestoneTracker.End(__instance, __state);
         }
     }
@@ -130,7 +130,7 @@ namespace CargoToGo.Integrations.Harmony
         internal static void Postfix(TombStone __instance)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every("Gravestone.SetupPostfix", 2, "TombStone.Setup postfix: gravestone " + (__instance?.name) + " set up");
+                RuleLog.Every("Gravestone.SetupPostfix", RuleLog.StatusSeconds, "TombStone.Setup postfix: gravestone " + (__instance?.name) + " set up");
             // Runs after every TombStone.Setup and passes the set-up gravestone to the tracker.
             GravestoneTracker.SetupDone(__instance);
         }
@@ -142,7 +142,7 @@ namespace CargoToGo.Integrations.Harmony
         internal static void Postfix(KeyHints __instance)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every("KeyHints.Postfix", 2, "KeyHints postfix: key hint tick (hints " + (__instance?.name) + ")");
+                RuleLog.Every("KeyHints.Postfix", RuleLog.StatusSeconds, "KeyHints postfix: key hint tick (hints " + (__instance?.name) + ")");
             KeyHintUi.Tick(__instance);
         }
     }

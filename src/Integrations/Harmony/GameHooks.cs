@@ -63,13 +63,13 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance, item))
             {
                 // Logged at most every two seconds.
-                if (RuleLog.IsOn()) RuleLog.Every("Inv_Add1.Prefix:allowed", 2, "Inv_Add1.Prefix: item=" + item?.m_shared?.m_name + " allowed (not a cargo leaving its owner)");
+                if (RuleLog.IsOn()) RuleLog.Every("Inv_Add1.Prefix:allowed", RuleLog.StatusSeconds, "Inv_Add1.Prefix: item=" + item?.m_shared?.m_name + " allowed (not a cargo leaving its owner)");
                 return true;
             }
             // Setting __result to false and returning false skips the original, so the caller sees
             // an ordinary failed add.
             __result = false;
-            if (RuleLog.IsOn()) RuleLog.Every("Inv_Add1.Prefix:vetoed", 2, "Inv_Add1.Prefix: item=" + item?.m_shared?.m_name + " vetoed (a cargo stays in its owner's inventory), original skipped");
+            if (RuleLog.IsOn()) RuleLog.Every("Inv_Add1.Prefix:vetoed", RuleLog.StatusSeconds, "Inv_Add1.Prefix: item=" + item?.m_shared?.m_name + " vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }

@@ -21,7 +21,7 @@ namespace CargoToGo.Integrations.Harmony
                 {
                     if (Core.RuleLog.IsOn())
                     {
-                        KydlCore.Common.ModLog.Every(nameof(Hud_OnLeftClickPiece) + ".Postfix:113", 2, $"{nameof(Hud_OnLeftClickPiece)}.Postfix: no pack (player {p != null}, EnableMod {ModSettings.On}, PackInWorld {ModSettings.PackInWorld.Value}, chord {Packer.PackChord})");
+                        KydlCore.Common.ModLog.Every(nameof(Hud_OnLeftClickPiece) + ".Postfix:113", Core.RuleLog.StatusSeconds, $"{nameof(Hud_OnLeftClickPiece)}.Postfix: no pack (player {p != null}, EnableMod {ModSettings.On}, PackInWorld {ModSettings.PackInWorld.Value}, chord {Packer.PackChord})");
                     }
                     return;
                 }

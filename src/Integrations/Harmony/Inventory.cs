@@ -32,7 +32,7 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance, item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Inv_Add2.Prefix:allowed", 2, $"Inv_Add2.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
+                    RuleLog.Every("Inv_Add2.Prefix:allowed", RuleLog.StatusSeconds, $"Inv_Add2.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
                 return true;
             }
 
@@ -40,7 +40,7 @@ namespace CargoToGo.Integrations.Harmony
             // never enters this inventory.
             __result = false;
             if (RuleLog.IsOn())
-                RuleLog.Every("Inv_Add2.Prefix:vetoed", 2, $"Inv_Add2.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
+                RuleLog.Every("Inv_Add2.Prefix:vetoed", RuleLog.StatusSeconds, $"Inv_Add2.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }
@@ -57,13 +57,13 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance, item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Inv_Add3.Prefix:allowed", 2, $"Inv_Add3.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
+                    RuleLog.Every("Inv_Add3.Prefix:allowed", RuleLog.StatusSeconds, $"Inv_Add3.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
                 return true;
             }
 
             __result = false;
             if (RuleLog.IsOn())
-                RuleLog.Every("Inv_Add3.Prefix:vetoed", 2, $"Inv_Add3.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
+                RuleLog.Every("Inv_Add3.Prefix:vetoed", RuleLog.StatusSeconds, $"Inv_Add3.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }
@@ -80,14 +80,14 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance, item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Inv_Move1.Prefix:allowed", 2, $"Inv_Move1.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
+                    RuleLog.Every("Inv_Move1.Prefix:allowed", RuleLog.StatusSeconds, $"Inv_Move1.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
                 return true;
             }
 
             // A refused move tells the player why, using the localized cg_cant_leave text.
             Rules.Warn(Loc.T("cg_cant_leave"));
             if (RuleLog.IsOn())
-                RuleLog.Every("Inv_Move1.Prefix:vetoed", 2, $"Inv_Move1.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
+                RuleLog.Every("Inv_Move1.Prefix:vetoed", RuleLog.StatusSeconds, $"Inv_Move1.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }
@@ -100,14 +100,14 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance, item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Inv_Move2.Prefix:allowed", 2, $"Inv_Move2.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
+                    RuleLog.Every("Inv_Move2.Prefix:allowed", RuleLog.StatusSeconds, $"Inv_Move2.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
                 return true;
             }
 
             Rules.Warn(Loc.T("cg_cant_leave"));
             __result = false;
             if (RuleLog.IsOn())
-                RuleLog.Every("Inv_Move2.Prefix:vetoed", 2, $"Inv_Move2.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
+                RuleLog.Every("Inv_Move2.Prefix:vetoed", RuleLog.StatusSeconds, $"Inv_Move2.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }
@@ -124,14 +124,14 @@ namespace CargoToGo.Integrations.Harmony
             if (!Rules.Blocked(__instance.GetInventory(), item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Grid_Drop.Prefix:allowed", 2, $"Grid_Drop.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
+                    RuleLog.Every("Grid_Drop.Prefix:allowed", RuleLog.StatusSeconds, $"Grid_Drop.Prefix: item={item?.m_shared?.m_name} allowed (not a cargo leaving its owner)");
                 return true;
             }
 
             Rules.Warn(Loc.T("cg_cant_leave"));
             __result = false;
             if (RuleLog.IsOn())
-                RuleLog.Every("Grid_Drop.Prefix:vetoed", 2, $"Grid_Drop.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
+                RuleLog.Every("Grid_Drop.Prefix:vetoed", RuleLog.StatusSeconds, $"Grid_Drop.Prefix: item={item?.m_shared?.m_name} vetoed (a cargo stays in its owner's inventory), original skipped");
             return false;
         }
     }
@@ -146,11 +146,11 @@ namespace CargoToGo.Integrations.Harmony
         internal static bool Prefix(Inventory inventory, ItemDrop.ItemData item, ref bool __result)
         {
             if (RuleLog.IsOn())
-                ModLog.Every("Hum_Drop.Prefix", 2, $"Hum_Drop.Prefix(inventory={inventory}, item={item}, __result={__result})");
+                ModLog.Every("Hum_Drop.Prefix", RuleLog.StatusSeconds, $"Hum_Drop.Prefix(inventory={inventory}, item={item}, __result={__result})");
             if (!CargoLookup.IsCargo(item))
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("Hum_Drop.Prefix:40", 2, $"Hum_Drop.Prefix: returns true (line 40) - inputs (inventory={inventory}, item={item}, " +
+                    ModLog.Every("Hum_Drop.Prefix:40", RuleLog.StatusSeconds, $"Hum_Drop.Prefix: returns true (line 40) - inputs (inventory={inventory}, item={item}, " +
                         $"__result={__result})");
                 return true;
             }
@@ -170,7 +170,7 @@ namespace CargoToGo.Integrations.Harmony
             Rules.Warn(Loc.T(foreign ? "cg_cant_drop_foreign" : "cg_cant_drop"));
             __result = false;
             if (RuleLog.IsOn())
-                ModLog.Every("Hum_Drop.Prefix:45", 2, $"Hum_Drop.Prefix: returns false (line 45) - inputs (inventory={inventory}, item={item}, " +
+                ModLog.Every("Hum_Drop.Prefix:45", RuleLog.StatusSeconds, $"Hum_Drop.Prefix: returns false (line 45) - inputs (inventory={inventory}, item={item}, " +
                     $"__result={__result})");
             return false;
         }
@@ -188,13 +188,13 @@ namespace CargoToGo.Integrations.Harmony
             if (!CargoLookup.IsCargo(item))
             {
                 if (RuleLog.IsOn())
-                    RuleLog.Every("Hum_Use.Prefix:allowed", 2, $"Hum_Use.Prefix: item={item?.m_shared?.m_name} is not a cargo, use allowed");
+                    RuleLog.Every("Hum_Use.Prefix:allowed", RuleLog.StatusSeconds, $"Hum_Use.Prefix: item={item?.m_shared?.m_name} is not a cargo, use allowed");
                 return true;
             }
 
             Rules.Warn(Loc.T("cg_use_only_build"));
             if (RuleLog.IsOn())
-                RuleLog.Every("Hum_Use.Prefix:vetoed", 2, $"Hum_Use.Prefix: cargo {item?.m_shared?.m_name} vetoed (a cargo is used from the build menu only)");
+                RuleLog.Every("Hum_Use.Prefix:vetoed", RuleLog.StatusSeconds, $"Hum_Use.Prefix: cargo {item?.m_shared?.m_name} vetoed (a cargo is used from the build menu only)");
             return false;
         }
     }
@@ -213,7 +213,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (!CargoLookup.IsCargo(item) || !Packer.Ctrl || !Packer.Alt)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Gui_RightClick.Prefix:61", 2, $"Gui_RightClick.Prefix: returns true (line 61) - inputs (grid={grid}, item={item})");
+                        ModLog.Every("Gui_RightClick.Prefix:61", RuleLog.StatusSeconds, $"Gui_RightClick.Prefix: returns true (line 61) - inputs (grid={grid}, item={item})");
                     return true;
                 }
 
@@ -223,7 +223,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (player == null)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Gui_RightClick.Prefix:63", 2, $"Gui_RightClick.Prefix: returns false (line 63) - inputs (grid={grid}, item={item})");
+                        ModLog.Every("Gui_RightClick.Prefix:63", RuleLog.StatusSeconds, $"Gui_RightClick.Prefix: returns false (line 63) - inputs (grid={grid}, item={item})");
                     return false;
                 }
 
@@ -233,7 +233,7 @@ namespace CargoToGo.Integrations.Harmony
                 {
                     Rules.Warn(Loc.T("cg_unpack_own"));
                     if (RuleLog.IsOn())
-                        ModLog.Every("Gui_RightClick.Prefix:64", 2, $"Gui_RightClick.Prefix: returns false (line 64) - inputs (grid={grid}, item={item})");
+                        ModLog.Every("Gui_RightClick.Prefix:64", RuleLog.StatusSeconds, $"Gui_RightClick.Prefix: returns false (line 64) - inputs (grid={grid}, item={item})");
                     return false;
                 }
 
@@ -241,7 +241,7 @@ namespace CargoToGo.Integrations.Harmony
                 // right-click action on the same item.
                 CargoUnpacker.Unpack(player, item);
                 if (RuleLog.IsOn())
-                    ModLog.Every("Gui_RightClick.Prefix:66", 2, $"Gui_RightClick.Prefix: returns false (line 66) - inputs (grid={grid}, item={item})");
+                    ModLog.Every("Gui_RightClick.Prefix:66", RuleLog.StatusSeconds, $"Gui_RightClick.Prefix: returns false (line 66) - inputs (grid={grid}, item={item})");
                 return false;
             }
             catch (System.Exception error)

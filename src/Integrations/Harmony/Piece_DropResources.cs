@@ -41,7 +41,7 @@ namespace CargoToGo.Integrations.Harmony
                 }
             }
             catch (System.Exception ex) { ModLog.Error("Piece.DropResources hook failed | " + ex); }
-            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.Prefix", 2, $"Piece_DropResources.Prefix: normal drops {allowVanillaDrops} - piece {__instance}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.Prefix", Core.RuleLog.StatusSeconds, $"Piece_DropResources.Prefix: normal drops {allowVanillaDrops} - piece {__instance}");
             // An exception leaves allowVanillaDrops at true, so the materials drop as usual.
             return allowVanillaDrops;
         }
@@ -74,7 +74,7 @@ namespace CargoToGo.Integrations.Harmony
                 added = p.GetInventory().AddItem(itemData);
                 ReportRepack(piece, pieceName, p, added);
             }
-            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.Repack", 2, $"Piece_DropResources.Repack: piece {pieceName}, blocker {blocker ?? "<none>"}, player {p != null}, cargo prefab {cargoPrefab != null}, added {added}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.Repack", Core.RuleLog.StatusSeconds, $"Piece_DropResources.Repack: piece {pieceName}, blocker {blocker ?? "<none>"}, player {p != null}, cargo prefab {cargoPrefab != null}, added {added}");
             return added;
         }
 
@@ -100,7 +100,7 @@ namespace CargoToGo.Integrations.Harmony
                 ModLog.Warn($"Repack of '{pieceName}' timed out (removal took >{RepackTimeoutSeconds}s); normal drops used.");
             }
             else blocker = null;
-            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.RepackBlocker", 2, $"Piece_DropResources.RepackBlocker: piece {pieceName} - " + (blocker ?? "<none>"));
+            if (Core.RuleLog.IsOn()) ModLog.Every("Piece_DropResources.RepackBlocker", Core.RuleLog.StatusSeconds, $"Piece_DropResources.RepackBlocker: piece {pieceName} - " + (blocker ?? "<none>"));
             return blocker;
         }
 

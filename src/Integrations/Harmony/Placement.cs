@@ -46,7 +46,7 @@ namespace CargoToGo.Integrations.Harmony
                     vanilla = true; // not local player / no piece
                 }
                 if (RuleLog.IsOn())
-                    ModLog.Every("Player_TryPlacePiece.Prefix:result", 2, $"Player_TryPlacePiece.Prefix: local {localPlacement}, packing {packing}, placing goes on {vanilla} - " +
+                    ModLog.Every("Player_TryPlacePiece.Prefix:result", RuleLog.StatusSeconds, $"Player_TryPlacePiece.Prefix: local {localPlacement}, packing {packing}, placing goes on {vanilla} - " +
                         $"piece {piece}");
                 return vanilla;
             }
@@ -83,7 +83,7 @@ namespace CargoToGo.Integrations.Harmony
         internal static void Postfix()
         {
             if (RuleLog.IsOn())
-                RuleLog.Every("PlaceState.ClearPostfix", 2, "placement postfix: placement state cleared (piece " + (PlaceState.Piece?.name ?? "-") + ")");
+                RuleLog.Every("PlaceState.ClearPostfix", RuleLog.StatusSeconds, "placement postfix: placement state cleared (piece " + (PlaceState.Piece?.name ?? "-") + ")");
             // Clearing after every UpdatePlacement stops a cargo remembered during that call from
             // paying for a ConsumeResources or SetCreator call made later.
             PlaceState.Clear();
@@ -100,7 +100,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (PlaceState.Cargo == null || PlaceState.Piece == null)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Player_ConsumeResources.Prefix:50", 2, $"Player_ConsumeResources.Prefix: returns true (line 50) - inputs (__instance={__instance}, " +
+                        ModLog.Every("Player_ConsumeResources.Prefix:50", RuleLog.StatusSeconds, $"Player_ConsumeResources.Prefix: returns true (line 50) - inputs (__instance={__instance}, " +
                             $"requirements={requirements})");
                     return true;
                 }
@@ -109,7 +109,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (requirements != PlaceState.Piece.m_resources)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Player_ConsumeResources.Prefix:51", 2, $"Player_ConsumeResources.Prefix: returns true (line 51) - inputs (__instance={__instance}, " +
+                        ModLog.Every("Player_ConsumeResources.Prefix:51", RuleLog.StatusSeconds, $"Player_ConsumeResources.Prefix: returns true (line 51) - inputs (__instance={__instance}, " +
                             $"requirements={requirements})");
                     return true; // not the build being confirmed
                 }
@@ -147,7 +147,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (PlaceState.Cargo == null || PlaceState.Piece == null)
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Piece_SetCreator.Postfix:71", 2, $"Piece_SetCreator.Postfix: returns (line 71) - inputs (__instance={__instance})");
+                        ModLog.Every("Piece_SetCreator.Postfix:71", RuleLog.StatusSeconds, $"Piece_SetCreator.Postfix: returns (line 71) - inputs (__instance={__instance})");
                     return;
                 }
                 // The comparison uses prefab names rather than objects, so the placed instance
@@ -155,7 +155,7 @@ namespace CargoToGo.Integrations.Harmony
                 if (Utils.GetPrefabName(__instance.gameObject) != Utils.GetPrefabName(PlaceState.Piece.gameObject))
                 {
                     if (RuleLog.IsOn())
-                        ModLog.Every("Piece_SetCreator.Postfix:72", 2, $"Piece_SetCreator.Postfix: returns (line 72) - inputs (__instance={__instance})");
+                        ModLog.Every("Piece_SetCreator.Postfix:72", RuleLog.StatusSeconds, $"Piece_SetCreator.Postfix: returns (line 72) - inputs (__instance={__instance})");
                     return;
                 }
                 ZNetView net = __instance.GetComponent<ZNetView>();
@@ -191,7 +191,7 @@ namespace CargoToGo.Integrations.Harmony
                 bool actionable = buildable && StationAndDlcAllow(__instance, piece);
                 __result = actionable;
                 if (RuleLog.IsOn())
-                    ModLog.Every("Player_HaveRequirements.Postfix:result", 2, $"Player_HaveRequirements.Postfix: piece {piece.name}, mode {mode} - cargo or pack covers " +
+                    ModLog.Every("Player_HaveRequirements.Postfix:result", RuleLog.StatusSeconds, $"Player_HaveRequirements.Postfix: piece {piece.name}, mode {mode} - cargo or pack covers " +
                         $"{buildable}, can build {actionable}");
             }
             catch (Exception error)
@@ -209,7 +209,7 @@ namespace CargoToGo.Integrations.Harmony
             bool skip = vanilla || !ModSettings.On || mode == Player.RequirementMode.IsKnown
                 || piece == null || player != Player.m_localPlayer;
             if (skip && RuleLog.IsOn())
-                ModLog.Every("Player_HaveRequirements.NotOurs", 2, $"Player_HaveRequirements.NotOurs: vanilla answer stands - vanilla {vanilla}, EnableMod " +
+                ModLog.Every("Player_HaveRequirements.NotOurs", RuleLog.StatusSeconds, $"Player_HaveRequirements.NotOurs: vanilla answer stands - vanilla {vanilla}, EnableMod " +
                     $"{ModSettings.On}, mode {mode}, piece {piece}, local {player == Player.m_localPlayer}");
             return skip;
         }
@@ -223,7 +223,7 @@ namespace CargoToGo.Integrations.Harmony
                 && piece == player.GetSelectedPiece();
             bool covered = haveCargo || (packing && Packer.CanPack(player, piece));
             if (RuleLog.IsOn())
-                ModLog.Every("Player_HaveRequirements.CargoOrPackCovers", 2, $"Player_HaveRequirements.CargoOrPackCovers: piece {piece.name} - cargo {haveCargo}, packing " +
+                ModLog.Every("Player_HaveRequirements.CargoOrPackCovers", RuleLog.StatusSeconds, $"Player_HaveRequirements.CargoOrPackCovers: piece {piece.name} - cargo {haveCargo}, packing " +
                     $"{packing}, covers {covered}");
             return covered;
         }
@@ -238,7 +238,7 @@ namespace CargoToGo.Integrations.Harmony
             bool dlcOk = string.IsNullOrEmpty(piece.m_dlc) || DLCMan.instance.IsDLCInstalled(piece.m_dlc);
             bool actionable = stationOk && dlcOk;
             if (RuleLog.IsOn())
-                ModLog.Every("Player_HaveRequirements.StationAndDlcAllow", 2, $"Player_HaveRequirements.StationAndDlcAllow: piece {piece.name} - station {stationOk}, dlc {dlcOk}");
+                ModLog.Every("Player_HaveRequirements.StationAndDlcAllow", RuleLog.StatusSeconds, $"Player_HaveRequirements.StationAndDlcAllow: piece {piece.name} - station {stationOk}, dlc {dlcOk}");
             return actionable;
         }
     }

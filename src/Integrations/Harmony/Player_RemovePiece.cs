@@ -52,7 +52,7 @@ namespace CargoToGo.Integrations.Harmony
                 // a normal destroy without a repack.
                 Pending = null;
             }
-            if (Core.RuleLog.IsOn()) Core.RuleLog.Every("RemovePiece.Prefix:end", 2, $"RemovePiece prefix: removal goes on {allowRemoval}, pending repack " + (Pending != null ? Pending.name : "-"));
+            if (Core.RuleLog.IsOn()) Core.RuleLog.Every("RemovePiece.Prefix:end", Core.RuleLog.StatusSeconds, $"RemovePiece prefix: removal goes on {allowRemoval}, pending repack " + (Pending != null ? Pending.name : "-"));
             return allowRemoval;
         }
 
@@ -71,7 +71,7 @@ namespace CargoToGo.Integrations.Harmony
             bool payable = allowed && CargoLookup.GetCargoPrefab(hovered!) != null;
             if (allowed && !payable) ModLog.Warn($"ALT-destroy of '{Utils.GetPrefabName(hovered!.gameObject)}': no cargo prefab exists, using normal destroy.");
             Piece? candidate = payable ? hovered : null;
-            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackCandidate", 2, $"Player_RemovePiece.RepackCandidate: wanted {wanted}, hovered {(hovered != null ? hovered.name : "<none>")}, allowed {allowed}, cargo prefab {payable}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackCandidate", Core.RuleLog.StatusSeconds, $"Player_RemovePiece.RepackCandidate: wanted {wanted}, hovered {(hovered != null ? hovered.name : "<none>")}, allowed {allowed}, cargo prefab {payable}");
             return candidate;
         }
 
@@ -82,7 +82,7 @@ namespace CargoToGo.Integrations.Harmony
             // Only the local player qualifies, so removals by any other Player instance pass
             // through unarmed.
             bool wanted = on && player == Player.m_localPlayer && Packer.Alt;
-            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackWanted", 2, $"Player_RemovePiece.RepackWanted: returns {wanted} - switched on {on}, player {player}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackWanted", Core.RuleLog.StatusSeconds, $"Player_RemovePiece.RepackWanted: returns {wanted} - switched on {on}, player {player}");
             return wanted;
         }
 
@@ -90,7 +90,7 @@ namespace CargoToGo.Integrations.Harmony
         {
             // With AltDestroyAnyPiece, ALT applies to any piece, not only those built from cargo.
             bool allowed = piece != null && (Packer.IsBuiltFromCargo(piece) || ModSettings.AltDestroyAnyPiece.Value);
-            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackAllowed", 2, $"Player_RemovePiece.RepackAllowed: returns {allowed} - piece {piece}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.RepackAllowed", Core.RuleLog.StatusSeconds, $"Player_RemovePiece.RepackAllowed: returns {allowed} - piece {piece}");
             return allowed;
         }
 
@@ -127,7 +127,7 @@ namespace CargoToGo.Integrations.Harmony
                 // drop gives the normal materials.
                 Pending = null;
             }
-            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.TryArm", 2, $"Player_RemovePiece.TryArm: piece {piece.name}, slot free {fits}, network view valid {valid}, armed {Pending != null}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("Player_RemovePiece.TryArm", Core.RuleLog.StatusSeconds, $"Player_RemovePiece.TryArm: piece {piece.name}, slot free {fits}, network view valid {valid}, armed {Pending != null}");
             // The return value depends only on room, not on arming. A piece that fits but has no
             // valid view is still removed.
             return fits;
@@ -138,7 +138,7 @@ namespace CargoToGo.Integrations.Harmony
             // A false result means nothing was removed, so any armed piece is dropped from
             // Pending. When the prefix refused the removal, Pending is already null.
             if (!__result) Pending = null;
-            if (Core.RuleLog.IsOn()) Core.RuleLog.Every("RemovePiece.Postfix", 2, $"RemovePiece postfix: removed {__result}, pending repack {(Pending != null ? Pending.name : "-")}");
+            if (Core.RuleLog.IsOn()) Core.RuleLog.Every("RemovePiece.Postfix", Core.RuleLog.StatusSeconds, $"RemovePiece postfix: removed {__result}, pending repack {(Pending != null ? Pending.name : "-")}");
         }
     }
 }

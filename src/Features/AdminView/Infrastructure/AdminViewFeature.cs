@@ -19,7 +19,7 @@ namespace CargoToGo.Features.AdminView.Infrastructure
             // Unlike the cargo tab, this feature has no separate setting of its own.
             bool on = CargoToGo.Configuration.ModSettings.On;
             if (RuleLog.IsOn())
-                RuleLog.Every("AdminViewFeature.IsEnabled", 2.0,
+                RuleLog.Every("AdminViewFeature.IsEnabled", RuleLog.StatusSeconds,
                     $"AdminViewFeature.IsEnabled: {on} " +
                     $"(Enable Mod {CargoToGo.Configuration.ModSettings.On})");
             return on;

@@ -34,7 +34,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
         public string GetTagDisplayName(int index)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(GetTagDisplayName), 2d,
+                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(GetTagDisplayName), RuleLog.StatusSeconds,
                     nameof(CargoPieceList) + "." + nameof(GetTagDisplayName) + "(index=" + index +
                     "): \"\" (the Cargos tab has no tags)");
             return "";
@@ -43,7 +43,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
         public int GetTagIdByIndex(int index)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(GetTagIdByIndex), 2d,
+                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(GetTagIdByIndex), RuleLog.StatusSeconds,
                     nameof(CargoPieceList) + "." + nameof(GetTagIdByIndex) + "(index=" + index +
                     "): " + NoTag + " (the Cargos tab has no tags)");
             return NoTag;
@@ -54,7 +54,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
         public void UpdateAvailableTags(PieceTable pieceTable)
         {
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(UpdateAvailableTags), 2d,
+                RuleLog.Every(nameof(CargoPieceList) + "." + nameof(UpdateAvailableTags), RuleLog.StatusSeconds,
                     nameof(CargoPieceList) + "." + nameof(UpdateAvailableTags) + "(pieceTable=" +
                     ((Object)pieceTable)?.name + "): nothing to do (no tags)");
         }

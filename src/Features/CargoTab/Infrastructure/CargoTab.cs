@@ -101,7 +101,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             if (Index < 0 || ui == null || InstalledOn != ui || Time.unscaledTime < _nextPoll)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("CargoTab.Tick:idle", 2.0,
+                    ModLog.Every("CargoTab.Tick:idle", RuleLog.StatusSeconds,
                         $"CargoTab.Tick: nothing to poll (tab index {Index}, menu " +
                         $"matches {InstalledOn == ui && ui != null})");
                 return;
@@ -111,7 +111,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             {
                 string change = Refresh(ui);
                 if (RuleLog.IsOn())
-                    ModLog.Every("CargoTab.Tick", 2.0, "CargoTab.Tick: " + change);
+                    ModLog.Every("CargoTab.Tick", RuleLog.StatusSeconds, "CargoTab.Tick: " + change);
             }
             catch (Exception e)
             {
@@ -153,7 +153,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             // checks before adding the tab.
             bool on = CargoToGo.Configuration.ModSettings.On && CargoToGo.Configuration.ModSettings.ShowCargoTab.Value;
             if (RuleLog.IsOn())
-                RuleLog.Every("CargoTabFeature.IsEnabled", 2.0,
+                RuleLog.Every("CargoTabFeature.IsEnabled", RuleLog.StatusSeconds,
                     $"CargoTabFeature.IsEnabled: {on} " +
                     $"(Enable Mod {CargoToGo.Configuration.ModSettings.On})");
             return on;

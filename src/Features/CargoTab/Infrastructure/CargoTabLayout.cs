@@ -167,7 +167,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
         {
             int result = LocalLeft(container, a).CompareTo(LocalLeft(container, b));
             if (RuleLog.IsOn())
-                ModLog.Every("CargoTabLayout.CompareLeft", 2.0,
+                ModLog.Every("CargoTabLayout.CompareLeft", RuleLog.StatusSeconds,
                     $"CargoTabLayout.CompareLeft: {result} for {a.name} / {b.name}");
             return result;
         }
@@ -180,7 +180,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             // 0.5 in a container at scale 1, with rect width 100, counts as 50.
             float width = rt.rect.width * scale.x / parentScale.x;
             if (RuleLog.IsOn())
-                ModLog.Every("CargoTabLayout.ScaledWidth", 2.0,
+                ModLog.Every("CargoTabLayout.ScaledWidth", RuleLog.StatusSeconds,
                     $"CargoTabLayout.ScaledWidth: {width} for {rt.name}");
             return width;
         }
@@ -194,7 +194,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             // gives 0.
             float x = container.InverseTransformPoint(corners[0]).x - container.rect.xMin;
             if (RuleLog.IsOn())
-                ModLog.Every("CargoTabLayout.LocalLeft", 2.0,
+                ModLog.Every("CargoTabLayout.LocalLeft", RuleLog.StatusSeconds,
                     $"CargoTabLayout.LocalLeft: {x} for {rt.name}");
             return x;
         }

@@ -19,7 +19,7 @@ namespace CargoToGo.Features.Gravestone.Infrastructure
         public bool IsEnabled()
         {
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(GravestoneFeature) + "." + nameof(IsEnabled), 2d,
+                RuleLog.Every(nameof(GravestoneFeature) + "." + nameof(IsEnabled), RuleLog.StatusSeconds,
                     nameof(GravestoneFeature) + "." + nameof(IsEnabled) + ": " + true +
                     " (always on: the gravestone rules protect cargos)");
             return true;

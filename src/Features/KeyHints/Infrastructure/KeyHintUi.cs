@@ -70,7 +70,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             if (buildHints == null)
             {
                 if (RuleLog.IsOn())
-                    ModLog.Every("KeyHintUi.Tick:none", 2d,
+                    ModLog.Every("KeyHintUi.Tick:none", RuleLog.StatusSeconds,
                         $"KeyHintUi.Tick: no hints - disabled {_disabled}, kh {kh != null}, " +
                         $"build hint bar {buildHints != null}");
                 return;
@@ -109,7 +109,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             // no gamepad input. Any one failing hides the row.
             var want = switchedOn && buildHints.activeInHierarchy && !ZInput.IsGamepadActive();
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(WantHints), 2d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(WantHints), RuleLog.StatusSeconds,
                     $"{nameof(KeyHintUi)}.{nameof(WantHints)}: {want} - switched on {switchedOn}, " +
                     $"bar visible {buildHints.activeInHierarchy}");
             return want;
@@ -133,7 +133,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             // row built for another bar.
             var ready = !_disabled && _row != null && _builtFor == kh;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(EnsureRow), 2d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(EnsureRow), RuleLog.StatusSeconds,
                     $"{nameof(KeyHintUi)}.{nameof(EnsureRow)}: stale {stale}, want {want}, " +
                     $"disabled {_disabled}, ready {ready}");
             return ready;
@@ -163,7 +163,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             }
 
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(ShowRow), 2d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(ShowRow), RuleLog.StatusSeconds,
                     $"{nameof(KeyHintUi)}.{nameof(ShowRow)}: shown {want}, keys refreshed {refresh} " +
                     $"(frame {Time.frameCount})");
         }
@@ -416,7 +416,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             }
 
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(Position), 2d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(Position), RuleLog.StatusSeconds,
                     $"{nameof(KeyHintUi)}.{nameof(Position)}: {texts.Length} bar text(s), row at {_row.transform.position}");
         }
 
@@ -457,7 +457,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             // With Attack bound to a key shown as "X", the hint reads "Ctrl + Alt + X".
             var key = "Ctrl + Alt + " + BoundKey("Attack", "Mouse-1");
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(KeyHintUi) + "." + nameof(PackKeys), 2d,
+                RuleLog.Every(nameof(KeyHintUi) + "." + nameof(PackKeys), RuleLog.StatusSeconds,
                     nameof(KeyHintUi) + "." + nameof(PackKeys) + ": " + key);
             return key;
         }
@@ -467,7 +467,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
         {
             var key = "Alt + " + BoundKey("Remove", "Mouse-3");
             if (RuleLog.IsOn())
-                RuleLog.Every(nameof(KeyHintUi) + "." + nameof(RepackKeys), 2d,
+                RuleLog.Every(nameof(KeyHintUi) + "." + nameof(RepackKeys), RuleLog.StatusSeconds,
                     nameof(KeyHintUi) + "." + nameof(RepackKeys) + ": " + key);
             return key;
         }
@@ -482,7 +482,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             var repack = RepackKeys();
             if (_repackKey.text != repack) _repackKey.text = repack;
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(RefreshKeys), 2d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(RefreshKeys), RuleLog.StatusSeconds,
                     nameof(KeyHintUi) + "." + nameof(RefreshKeys) + ": pack '" + pack + "', repack '" + repack + "'");
         }
     }

@@ -21,7 +21,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure {
 
         public bool IsEnabled() {
             bool result = ModSettings.On && ModSettings.ShowKeyHints.Value;
-            if (RuleLog.IsOn()) RuleLog.Every("KeyHintsFeature.IsEnabled", 2.0, "KeyHintsFeature.IsEnabled: " + result + " (Enable Mod " + ModSettings.On + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("KeyHintsFeature.IsEnabled", RuleLog.StatusSeconds, "KeyHintsFeature.IsEnabled: " + result + " (Enable Mod " + ModSettings.On + ")");
             return result;
         }
 

@@ -25,23 +25,23 @@ namespace CargoToGo.Features.Packing.Domain {
         }
 
         internal static bool IsCargo(string prefabName) {
-            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.IsCargo", 2.0, "CargoNames.IsCargo(prefabName=" + prefabName + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.IsCargo", RuleLog.StatusSeconds, "CargoNames.IsCargo(prefabName=" + prefabName + ")");
             // The name must be strictly longer than the prefix, so the bare prefix with no piece
             // name is not cargo. The comparison is ordinal, so it is case-sensitive and ignores
             // culture.
             bool result = prefabName != null && prefabName.Length > PrefabPrefix.Length
                 && prefabName.StartsWith(PrefabPrefix, StringComparison.Ordinal);
-            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.IsCargo:73", 2.0, "CargoNames.IsCargo: returns " + result + " (line 73)");
+            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.IsCargo:73", RuleLog.StatusSeconds, "CargoNames.IsCargo: returns " + result + " (line 73)");
             return result;
         }
 
         // The piece kind a carried-supplies prefab stands for, or null when it isn't one.
         internal static string PieceOf(string cargoPrefab) {
-            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.PieceOf", 2.0, "CargoNames.PieceOf(cargoPrefab=" + cargoPrefab + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.PieceOf", RuleLog.StatusSeconds, "CargoNames.PieceOf(cargoPrefab=" + cargoPrefab + ")");
             // The IsCargo check comes first, so Substring always has at least one character to
             // return and never throws on null.
             string result = IsCargo(cargoPrefab) ? cargoPrefab.Substring(PrefabPrefix.Length) : null;
-            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.PieceOf:80", 2.0, "CargoNames.PieceOf: returns " + result + " (line 80)");
+            if (RuleLog.IsOn()) RuleLog.Every("CargoNames.PieceOf:80", RuleLog.StatusSeconds, "CargoNames.PieceOf: returns " + result + " (line 80)");
             return result;
         }
     }

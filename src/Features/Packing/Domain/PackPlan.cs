@@ -15,10 +15,10 @@ namespace CargoToGo.Features.Packing.Domain {
         // How much to take from each source in turn, stopping when there's enough overall.
         // Returns an array as long as 'available'; entries can be 0.
         internal static int[] Allocate(int[] available, int wanted) {
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate", 2.0, "PackPlan.Allocate(available=" + available + ", wanted=" + wanted + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate", RuleLog.StatusSeconds, "PackPlan.Allocate(available=" + available + ", wanted=" + wanted + ")");
             if (available == null) {
                 int[] result16 = new int[0];
-                if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:16", 2.0, "PackPlan.Allocate: returns " + result16 + " (line 16)");
+                if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:16", RuleLog.StatusSeconds, "PackPlan.Allocate: returns " + result16 + " (line 16)");
                 return result16;
             }
             // The result is always as long as the input, so callers can pair each entry with its
@@ -35,16 +35,16 @@ namespace CargoToGo.Features.Packing.Domain {
                 result[i] = take;
                 left -= take;
             }
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:26", 2.0, "PackPlan.Allocate: returns " + result + " (line 26)");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:26", RuleLog.StatusSeconds, "PackPlan.Allocate: returns " + result + " (line 26)");
             return result;
         }
 
         // Whether the sources together hold at least 'wanted'. Nothing wanted is always covered.
         internal static bool Covers(int[] available, int wanted) {
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Covers", 2.0, "PackPlan.Covers(available=" + available + ", wanted=" + wanted + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Covers", RuleLog.StatusSeconds, "PackPlan.Covers(available=" + available + ", wanted=" + wanted + ")");
             // A null source list covers only a request of zero or less; otherwise the sum decides.
             bool result = wanted <= 0 || (available != null && ReachesWanted(available, wanted));
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Covers:result", 2.0, "PackPlan.Covers: returns " + result + " - inputs (available=" + available + ", wanted=" + wanted + ", nothing wanted " + (wanted <= 0) + ", no sources " + (available == null) + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Covers:result", RuleLog.StatusSeconds, "PackPlan.Covers: returns " + result + " - inputs (available=" + available + ", wanted=" + wanted + ", nothing wanted " + (wanted <= 0) + ", no sources " + (available == null) + ")");
             return result;
         }
 
@@ -55,14 +55,14 @@ namespace CargoToGo.Features.Packing.Domain {
             long total = 0;
             foreach (int held in available) if (held > 0) total += held;
             bool result = total >= wanted;
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.ReachesWanted", 2.0, "PackPlan.ReachesWanted: returns " + result + " - sum " + total + ", wanted " + wanted + ", sources " + available.Length);
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.ReachesWanted", RuleLog.StatusSeconds, "PackPlan.ReachesWanted: returns " + result + " - sum " + total + ", wanted " + wanted + ", sources " + available.Length);
             return result;
         }
 
         // How many units of the request didn't come back moved - what went back in intact.
         // Never negative, even if the accounting says more came back than went out.
         internal static int Shortfall(int wanted, int[] took) {
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall", 2.0, "PackPlan.Shortfall(wanted=" + wanted + ", took=" + took + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall", RuleLog.StatusSeconds, "PackPlan.Shortfall(wanted=" + wanted + ", took=" + took + ")");
             long done = 0;
             // A null list counts as nothing taken, and negative records are ignored rather than
             // subtracted.
@@ -71,7 +71,7 @@ namespace CargoToGo.Features.Packing.Domain {
             // wanted, so the cast back to int cannot overflow. For example, wanted 10 with took
             // [4, 3] gives 3.
             int result52 = (int)Math.Max(0L, wanted - done);
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall:52", 2.0, "PackPlan.Shortfall: returns " + result52 + " (line 52)");
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall:52", RuleLog.StatusSeconds, "PackPlan.Shortfall: returns " + result52 + " (line 52)");
             return result52;
         }
     }

@@ -24,7 +24,7 @@ namespace CargoToGo.Features.Packing.Domain {
             Vehicle     = vehicle;
             VehicleInUse = vehicleInUse;
             Access      = access;
-            if (RuleLog.IsOn()) RuleLog.Every("ContainerFacts.ContainerFacts", 2.0, "ContainerFacts.ContainerFacts(" + Summary + ")");
+            if (RuleLog.IsOn()) RuleLog.Every("ContainerFacts.ContainerFacts", RuleLog.StatusSeconds, "ContainerFacts.ContainerFacts(" + Summary + ")");
         }
 
         internal bool Networked    { get; }
@@ -54,7 +54,7 @@ namespace CargoToGo.Features.Packing.Domain {
             // anything that isn't a vehicle.
             bool allowed = !facts.Vehicle || (includeVehicles && !facts.VehicleInUse);
             bool result = sameRules && allowed;
-            if (RuleLog.IsOn()) RuleLog.Every("SourceRules.IsUsable", 2.0, "SourceRules.IsUsable: returns " + result + " - " + facts.Summary + ", includeVehicles=" + includeVehicles);
+            if (RuleLog.IsOn()) RuleLog.Every("SourceRules.IsUsable", RuleLog.StatusSeconds, "SourceRules.IsUsable: returns " + result + " - " + facts.Summary + ", includeVehicles=" + includeVehicles);
             return result;
         }
     }
@@ -68,7 +68,7 @@ namespace CargoToGo.Features.Packing.Domain {
             // The configured value is clamped to the range 1 to 100: 0 becomes 1, and 250 becomes
             // 100. So a stack size is never zero, which keeps it safe to divide by.
             int result = Math.Min(MaxStackSize, Math.Max(1, configured));
-            if (RuleLog.IsOn()) RuleLog.Every("StackRules.StackSize", 2.0, "StackRules.StackSize: returns " + result + " - configured=" + configured);
+            if (RuleLog.IsOn()) RuleLog.Every("StackRules.StackSize", RuleLog.StatusSeconds, "StackRules.StackSize: returns " + result + " - configured=" + configured);
             return result;
         }
 
@@ -78,7 +78,7 @@ namespace CargoToGo.Features.Packing.Domain {
             // Either condition alone is enough; a matching stack that is already full (0 free)
             // does not count.
             bool result = emptySlot || freeInMatchingStacks > 0;
-            if (RuleLog.IsOn()) RuleLog.Every("StackRules.HasRoom", 2.0, "StackRules.HasRoom: returns " + result + " - emptySlot=" + emptySlot + ", freeInMatchingStacks=" + freeInMatchingStacks);
+            if (RuleLog.IsOn()) RuleLog.Every("StackRules.HasRoom", RuleLog.StatusSeconds, "StackRules.HasRoom: returns " + result + " - emptySlot=" + emptySlot + ", freeInMatchingStacks=" + freeInMatchingStacks);
             return result;
         }
 
@@ -86,7 +86,7 @@ namespace CargoToGo.Features.Packing.Domain {
             // A stack already over the size gives 0 rather than a negative space. For example, a
             // stack of 120 with size 100 gives 0.
             int result = Math.Max(0, stackSize - stack);
-            if (RuleLog.IsOn()) RuleLog.Every("StackRules.FreeIn", 2.0, "StackRules.FreeIn: returns " + result + " - stack=" + stack + ", stackSize=" + stackSize);
+            if (RuleLog.IsOn()) RuleLog.Every("StackRules.FreeIn", RuleLog.StatusSeconds, "StackRules.FreeIn: returns " + result + " - stack=" + stack + ", stackSize=" + stackSize);
             return result;
         }
     }

@@ -61,7 +61,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     ModLog.Error("AzuCraftyBoxes lookup failed, continuing without it (logged once) | " + ex);
                 }
             }
-            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Collect:result", 2, $"AzuBridge.Collect: returns {result.Count} source(s) - {outcome}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Collect:result", Core.RuleLog.StatusSeconds, $"AzuBridge.Collect: returns {result.Count} source(s) - {outcome}");
             return result;
         }
 
@@ -84,14 +84,14 @@ namespace CargoToGo.Features.Packing.Infrastructure
             }
             string outcome = $"blocked {blocked} (no player or Azu pulling off), container list {boxes != null}, " +
                              $"added {result.Count}, skipped {skipped} (null or already found by CargoToGo)";
-            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.AddAzuSources", 2, "AzuBridge.AddAzuSources: " + outcome);
+            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.AddAzuSources", Core.RuleLog.StatusSeconds, "AzuBridge.AddAzuSources: " + outcome);
             return outcome;
         }
 
         /// <summary>Bind Azu's internal pull-gate and leave-one helpers once (optional — fallbacks exist).</summary>
         private static void Resolve()
         {
-            if (_resolved) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Resolve:80", 2, $"AzuBridge.Resolve: already resolved ({_resolved}), nothing to do"); return; }
+            if (_resolved) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Resolve:80", Core.RuleLog.StatusSeconds, $"AzuBridge.Resolve: already resolved ({_resolved}), nothing to do"); return; }
             _resolved = true;
             try
             {
@@ -122,8 +122,8 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 // The bound helper takes no player. The fallback asks the public per-player check
                 // and inverts its answer.
-                if (_shouldPrevent != null) { bool prevent = _shouldPrevent!.Invoke(); if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Prevented:104", 2, $"AzuBridge.Prevented: returns {prevent} (line 104)"); return prevent; }
-                bool disallowed = !AzuCraftyBoxes.Util.PlayerPullingExtensions.IsPullingAllowed(p); if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Prevented:105", 2, $"AzuBridge.Prevented: returns {disallowed} (line 105)"); return disallowed;
+                if (_shouldPrevent != null) { bool prevent = _shouldPrevent!.Invoke(); if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Prevented:104", Core.RuleLog.StatusSeconds, $"AzuBridge.Prevented: returns {prevent} (line 104)"); return prevent; }
+                bool disallowed = !AzuCraftyBoxes.Util.PlayerPullingExtensions.IsPullingAllowed(p); if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.Prevented:105", Core.RuleLog.StatusSeconds, $"AzuBridge.Prevented: returns {disallowed} (line 105)"); return disallowed;
             }
             catch (Exception ex) { ModLog.Verbose($"Azu pull gate check failed, treating as 'prevented': {ex.GetType().Name}: {ex.Message}"); return true; }
         }
@@ -131,12 +131,12 @@ namespace CargoToGo.Features.Packing.Infrastructure
         /// <summary>Azu's own leave-one rule applied to a count; the count unchanged when the rule is not available.</summary>
         private static int LeaveOne(int count)
         {
-            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.LeaveOne", 2, $"AzuBridge.LeaveOne(count={count})");
+            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.LeaveOne", Core.RuleLog.StatusSeconds, $"AzuBridge.LeaveOne(count={count})");
             Resolve();
             // Without the bound helper the count is returned unchanged, so the leave-one rule is
             // simply not applied.
             int result = _leaveOne == null ? count : _leaveOne!.Invoke(count);
-            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.LeaveOne:119", 2, $"AzuBridge.LeaveOne: returns {result} (line 119)");
+            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.LeaveOne:119", Core.RuleLog.StatusSeconds, $"AzuBridge.LeaveOne: returns {result} (line 119)");
             return result;
         }
 
@@ -150,7 +150,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             // taken from without claiming ownership.
             if (!(c is AzuCraftyBoxes.IContainers.VanillaContainer))
             {
-                if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.ClaimOwnership:126", 2, $"AzuBridge.ClaimOwnership: returns (line 126) - inputs (c={c})");
+                if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.ClaimOwnership:126", Core.RuleLog.StatusSeconds, $"AzuBridge.ClaimOwnership: returns (line 126) - inputs (c={c})");
                 return;
             }
             try
@@ -181,7 +181,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                 Container? cand = col.GetComponentInParent<Container>();
                 if (found == null && cand != null && cand.GetInventory() == inv) found = cand;
             }
-            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.ChestOf", 2, $"AzuBridge.ChestOf: at {at}, radius {ChestSearchRadius} m - found {found != null}");
+            if (Core.RuleLog.IsOn()) ModLog.Every("AzuBridge.ChestOf", Core.RuleLog.StatusSeconds, $"AzuBridge.ChestOf: at {at}, radius {ChestSearchRadius} m - found {found != null}");
             return found;
         }
 
@@ -197,7 +197,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             internal AzuSource(object container)
             {
                 _box = container;
-                if (Core.RuleLog.IsOn()) Core.RuleLog.Every("AzuSource.ctor", 2, "AzuSource: wraps the AzuCraftyBoxes container " + container?.GetType().Name);
+                if (Core.RuleLog.IsOn()) Core.RuleLog.Every("AzuSource.ctor", Core.RuleLog.StatusSeconds, "AzuSource: wraps the AzuCraftyBoxes container " + container?.GetType().Name);
             }
 
             internal override SourceKind Kind => SourceKind.Azu;
@@ -210,12 +210,12 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     string boxPrefab = c.GetPrefabName();
                     // A container with a blank prefab name cannot be checked against the pull
                     // filter, so it offers nothing.
-                    if (string.IsNullOrWhiteSpace(boxPrefab)) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:163", 2, "AzuSource.Count: returns 0 (line 163) - inputs (sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")"); return 0; }
-                    if (!AzuCraftyBoxes.API.CanItemBePulled(boxPrefab, itemPrefab)) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:165", 2, "AzuSource.Count: returns 0 (line 165) - inputs (sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")"); return 0; }
+                    if (string.IsNullOrWhiteSpace(boxPrefab)) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:163", Core.RuleLog.StatusSeconds, "AzuSource.Count: returns 0 (line 163) - inputs (sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")"); return 0; }
+                    if (!AzuCraftyBoxes.API.CanItemBePulled(boxPrefab, itemPrefab)) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:165", Core.RuleLog.StatusSeconds, "AzuSource.Count: returns 0 (line 165) - inputs (sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")"); return 0; }
                     // Items are counted by shared name, passed through the leave-one rule, and
                     // then floored at 0. For example, a helper result of -1 becomes 0.
                     int raw = AzuBridge.LeaveOne(c.ItemCount(sharedName));
-                    int __result = Mathf.Max(0, raw); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:166", 2, $"AzuSource.Count: returns {__result} (line 166)"); return __result;
+                    int __result = Mathf.Max(0, raw); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:166", Core.RuleLog.StatusSeconds, $"AzuSource.Count: returns {__result} (line 166)"); return __result;
                 }
                 catch (Exception ex) { ModLog.Verbose("Counting in an AzuCraftyBoxes container failed: " + ex.GetType().Name + ": " + ex.Message); return 0; }
             }
@@ -229,11 +229,11 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     // example, asking for 10 when Count gives 4 takes at most 4, and a cap of 0
                     // returns before any ownership claim.
                     int take = Mathf.Min(amount, Count(sharedName, itemPrefab));
-                    if (take <= 0) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:181", 2, "AzuSource.Take: returns 0 (line 181) - inputs (sharedName=" + sharedName + ", " + $"itemPrefab={itemPrefab}, amount={amount})"); return 0; }
+                    if (take <= 0) { if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:181", Core.RuleLog.StatusSeconds, "AzuSource.Take: returns 0 (line 181) - inputs (sharedName=" + sharedName + ", " + $"itemPrefab={itemPrefab}, amount={amount})"); return 0; }
                     AzuBridge.ClaimOwnership(c);
                     // The amount the container reports is clamped to 0..take before it is
                     // returned. For example, a report of 6 with take 4 returns 4.
-                    int __result = Mathf.Clamp(c.ProcessContainerInventory(sharedName, 0, take), 0, take); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:185", 2, $"AzuSource.Take: returns {__result} (line 185)"); return __result;
+                    int __result = Mathf.Clamp(c.ProcessContainerInventory(sharedName, 0, take), 0, take); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:185", Core.RuleLog.StatusSeconds, $"AzuSource.Take: returns {__result} (line 185)"); return __result;
                 }
                 catch (Exception ex) { ModLog.Error("Taking items from an AzuCraftyBoxes container failed | " + ex); return 0; }
             }

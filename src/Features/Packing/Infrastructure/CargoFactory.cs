@@ -74,7 +74,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.Holder",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.Holder: returns {( object )_holder} - newly made={fresh}");
             }
 
@@ -218,7 +218,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.RegisterPiece",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.RegisterPiece: returns {created} - piece={pg}, packable={packable}, new={isNew}");
             }
 
@@ -237,7 +237,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.Packable",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.Packable: returns {packable} - piece={piece}");
             }
 
@@ -260,7 +260,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.RefreshKnown",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.RefreshKnown: cname={cname}, known item={existing != null}, " +
                     $"teleportable={existing != null && existing.m_itemData.m_shared.m_teleportable}");
             }
@@ -288,7 +288,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.TryCreate",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.TryCreate: returns {created} - cname={cname}");
             }
 
@@ -343,7 +343,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                 {
                     RuleLog.Every(
                         "CargoFactory.Create:noItemDrop",
-                        2d,
+                        RuleLog.StatusSeconds,
                         $"CargoFactory.Create: '{cname}' not made, base prefab {basePrefab?.name} has no ItemDrop");
                 }
 
@@ -410,7 +410,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.Create",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.Create: returns {added} - cname={cname}, piece={piece}, weight={it.m_weight}, " +
                     $"teleportable={teleportable}");
             }
@@ -432,7 +432,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.ContentsTeleportable",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.ContentsTeleportable: returns {ok} - piece={piece}, " +
                     "blocker=" + (blocker ?? "<none>"));
             }
@@ -462,7 +462,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoFactory.FirstNonTeleportable",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoFactory.FirstNonTeleportable: returns {blocker ?? "<none>"} - materials={resources.Length}");
             }
 

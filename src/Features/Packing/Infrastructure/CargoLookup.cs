@@ -30,7 +30,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.IsCargo",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.IsCargo: returns {cargo} - item={item}");
             }
 
@@ -45,7 +45,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.PieceNameOf",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.PieceNameOf: returns {name ?? "<none>"} - item={item}");
             }
 
@@ -67,7 +67,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.GetCargoPrefab",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.GetCargoPrefab: returns {result} - piece={piece}, " +
                     $"objectDb={ObjectDB.instance != null}");
             }
@@ -92,7 +92,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.FindCargoFor",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.FindCargoFor: returns {found} - inv={inv}, piece={piece}");
             }
 
@@ -117,7 +117,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.PrefabPieceOf",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.PrefabPieceOf: returns {piece} - cargo={cargo}, name={pieceName ?? "<none>"}, " +
                     $"inZNetScene={prefab != null}");
             }
@@ -144,7 +144,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.PieceFromTables",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.PieceFromTables: returns {piece} - pieceName={pieceName}, cached={fromCache}");
             }
 
@@ -166,7 +166,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.TableOf",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.TableOf: returns {pieceTable} - item={item}");
             }
 
@@ -220,7 +220,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoLookup.FindInTable",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoLookup.FindInTable: returns {found} - table={table}, pieceName={pieceName}");
             }
 

@@ -189,7 +189,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "CargoUnpacker.GiveBack",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"CargoUnpacker.GiveBack: res={res}, amount={amount}, returned={returned}, dropped={dropped}");
             }
         }

@@ -24,7 +24,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "InventorySource.InventorySource",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"InventorySource.InventorySource(inv={inv}, cont={cont})");
             }
 
@@ -40,7 +40,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "InventorySource.Count",
-                    2d,
+                    RuleLog.StatusSeconds,
                     "InventorySource.Count(sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")");
             }
 
@@ -49,7 +49,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "InventorySource.Count:43",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"InventorySource.Count: returns {__result} (line 43)");
             }
 
@@ -62,7 +62,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "InventorySource.Take",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"InventorySource.Take(sharedName={sharedName}, itemPrefab={itemPrefab}, amount={amount})");
             }
 
@@ -75,7 +75,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                 {
                     ModLog.Every(
                         "InventorySource.Take:50",
-                        2d,
+                        RuleLog.StatusSeconds,
                         "InventorySource.Take: returns 0 (line 50) - inputs (sharedName=" + sharedName + ", " +
                         $"itemPrefab={itemPrefab}, amount={amount})");
                 }
@@ -96,7 +96,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
             {
                 ModLog.Every(
                     "InventorySource.Take:53",
-                    2d,
+                    RuleLog.StatusSeconds,
                     $"InventorySource.Take: returns {__result} (line 53)");
             }
 

@@ -32,7 +32,7 @@ internal sealed class MaterialWithdrawal
         }
         if (RuleLog.IsOn())
         {
-            RuleLog.Every($"{nameof(MaterialWithdrawal)}.{nameof(Add)}", 2.0, $"{nameof(MaterialWithdrawal)}.{nameof(Add)}: kind={kind}, took={took}, total={Total}");
+            RuleLog.Every($"{nameof(MaterialWithdrawal)}.{nameof(Add)}", RuleLog.StatusSeconds, $"{nameof(MaterialWithdrawal)}.{nameof(Add)}: kind={kind}, took={took}, total={Total}");
         }
     } //Add
 }//MaterialWithdrawal

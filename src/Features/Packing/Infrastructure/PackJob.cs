@@ -25,7 +25,7 @@ internal sealed class PackJob
         Inventory = player.GetInventory();
         if (RuleLog.IsOn())
         {
-            ModLog.Every(nameof(PackJob), 2.0, $"{nameof(PackJob)}: player={player}, piece={PieceName}, "
+            ModLog.Every(nameof(PackJob), RuleLog.StatusSeconds, $"{nameof(PackJob)}: player={player}, piece={PieceName}, "
                 + $"cargo prefab={Prefab}, inventory={Inventory != null}");
         }
     } //PackJob

@@ -43,7 +43,7 @@ internal static class PackSources
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(NearbyContainers)}", 2.0, $"{nameof(PackSources)}.{nameof(NearbyContainers)}: returns {_cache.Count} chests - "
+            ModLog.Every($"{nameof(PackSources)}.{nameof(NearbyContainers)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(NearbyContainers)}: returns {_cache.Count} chests - "
                 + $"p={p}, cached this frame={cachedThisFrame}");
         }
         return _cache;
@@ -63,7 +63,7 @@ internal static class PackSources
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(Sources)}", 2.0, $"{nameof(PackSources)}.{nameof(Sources)}: returns {_sourcesCache.Count} sources - "
+            ModLog.Every($"{nameof(PackSources)}.{nameof(Sources)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(Sources)}: returns {_sourcesCache.Count} sources - "
                 + $"p={p}, cached this frame={cachedThisFrame}");
         }
         return _sourcesCache;
@@ -97,7 +97,7 @@ internal static class PackSources
         if (containersFirst) { list.Add(carried); }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(CollectSources)}", 2.0, $"{nameof(PackSources)}.{nameof(CollectSources)}: returns {list.Count} sources - "
+            ModLog.Every($"{nameof(PackSources)}.{nameof(CollectSources)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(CollectSources)}: returns {list.Count} sources - "
                 + $"own chests={seen.Count}, all chests={sources.Count}, containersFirst={containersFirst}, azu={AzuCompat.Active}");
         }
         return list;
@@ -127,7 +127,7 @@ internal static class PackSources
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(ScanContainers)}", 2.0, $"{nameof(PackSources)}.{nameof(ScanContainers)}: returns {list.Count} chests - "
+            ModLog.Every($"{nameof(PackSources)}.{nameof(ScanContainers)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(ScanContainers)}: returns {list.Count} chests - "
                 + $"search={search}, range={range}m");
         }
         return list;
@@ -148,7 +148,7 @@ internal static class PackSources
         var view = root != null ? root.GetComponent<ZNetView>() : c.GetComponent<ZNetView>();
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(ViewOf)}", 2.0, $"{nameof(PackSources)}.{nameof(ViewOf)}: returns {view} - chest={c}, vehicle={root != null}");
+            ModLog.Every($"{nameof(PackSources)}.{nameof(ViewOf)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(ViewOf)}: returns {view} - chest={c}, vehicle={root != null}");
         }
         return view;
     } //ViewOf
@@ -173,7 +173,7 @@ internal static class PackSources
         var result = SourceRules.IsUsable(facts, ModSettings.IncludeVehicles.Value);
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(Usable)}", 2.0, $"{nameof(PackSources)}.{nameof(Usable)}: returns {result} - chest={c}, {facts.Summary}");
+            ModLog.Every($"{nameof(PackSources)}.{nameof(Usable)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(Usable)}: returns {result} - chest={c}, {facts.Summary}");
         }
         return result;
     } //Usable
@@ -184,7 +184,7 @@ internal static class PackSources
         var result = CheckAccess == null || (bool)CheckAccess.Invoke(c, new object[] { p.GetPlayerID() });
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(PackSources)}.{nameof(HasAccess)}", 2.0, $"{nameof(PackSources)}.{nameof(HasAccess)}: returns {result} - chest={c}, "
+            ModLog.Every($"{nameof(PackSources)}.{nameof(HasAccess)}", RuleLog.StatusSeconds, $"{nameof(PackSources)}.{nameof(HasAccess)}: returns {result} - chest={c}, "
                 + $"checkAccess found={CheckAccess != null}");
         }
         return result;

@@ -50,7 +50,7 @@ internal static class Packer
     {
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(Say)}", 2.0, $"{nameof(Packer)}.{nameof(Say)}(p={p}, text={text})");
+            ModLog.Every($"{nameof(Packer)}.{nameof(Say)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(Say)}(p={p}, text={text})");
         }
         p.Message(MessageHud.MessageType.Center, text);
     }
@@ -63,7 +63,7 @@ internal static class Packer
         var result = p != null ? p.GetPlayerName() : "?";
         if (RuleLog.IsOn())
         {
-            RuleLog.Every($"{nameof(Packer)}.{nameof(PName)}", 2.0, $"{nameof(Packer)}.{nameof(PName)}: " + result);
+            RuleLog.Every($"{nameof(Packer)}.{nameof(PName)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(PName)}: " + result);
         }
         return result;
     }
@@ -74,7 +74,7 @@ internal static class Packer
         var result = Utils.GetPrefabName(r.gameObject);
         if (RuleLog.IsOn())
         {
-            RuleLog.Every($"{nameof(Packer)}.{nameof(PrefabOf)}", 2.0, $"{nameof(Packer)}.{nameof(PrefabOf)}: " + result);
+            RuleLog.Every($"{nameof(Packer)}.{nameof(PrefabOf)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(PrefabOf)}: " + result);
         }
         return result;
     } //PrefabOf
@@ -88,7 +88,7 @@ internal static class Packer
         var result = zones != null && piece != null && zones.GetGlobalKey(piece.FreeBuildKey());
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(FreeKeyActive)}", 2.0, $"{nameof(Packer)}.{nameof(FreeKeyActive)}: returns {result} - piece={piece}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(FreeKeyActive)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(FreeKeyActive)}: returns {result} - piece={piece}");
         }
         return result;
     } //FreeKeyActive
@@ -102,7 +102,7 @@ internal static class Packer
         var result = (p != null && p.NoCostCheat()) || FreeKeyActive(piece);
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(BuildIsFree)}", 2.0, $"{nameof(Packer)}.{nameof(BuildIsFree)}: returns {result} - p={p}, piece={piece}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(BuildIsFree)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(BuildIsFree)}: returns {result} - p={p}, piece={piece}");
         }
         return result;
     } //BuildIsFree
@@ -122,7 +122,7 @@ internal static class Packer
             || CheckResources(piece, PackSources.Sources(p), out _);
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(CanPack)}", 2.0, $"{nameof(Packer)}.{nameof(CanPack)}: returns {result} - p={p}, piece={piece}, hasMaterials={hasMaterials}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(CanPack)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(CanPack)}: returns {result} - p={p}, piece={piece}, hasMaterials={hasMaterials}");
         }
         return result;
     } //CanPack
@@ -136,7 +136,7 @@ internal static class Packer
         for (var i = 0; i < counts.Length; i++) { counts[i] = sources[i].Count(name, prefab); }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(CountsOf)}", 2.0, $"{nameof(Packer)}.{nameof(CountsOf)}: {counts.Length} sources - name={name}, prefab={prefab}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(CountsOf)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(CountsOf)}: {counts.Length} sources - name={name}, prefab={prefab}");
         }
         return counts;
     } //CountsOf
@@ -152,7 +152,7 @@ internal static class Packer
         var result = missing == null;
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(CheckResources)}", 2.0, $"{nameof(Packer)}.{nameof(CheckResources)}: returns {result} - piece={piece}, sources={sources.Count}, "
+            ModLog.Every($"{nameof(Packer)}.{nameof(CheckResources)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(CheckResources)}: returns {result} - piece={piece}, sources={sources.Count}, "
                 + "missing=" + (missing ?? "<none>"));
         }
         return result;
@@ -178,7 +178,7 @@ internal static class Packer
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(FirstMissing)}", 2.0, $"{nameof(Packer)}.{nameof(FirstMissing)}: returns {missing ?? "<none>"} - materials={resources.Length}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(FirstMissing)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(FirstMissing)}: returns {missing ?? "<none>"} - materials={resources.Length}");
         }
         return missing;
     } //FirstMissing
@@ -199,7 +199,7 @@ internal static class Packer
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(TryPack)}", 2.0, $"{nameof(Packer)}.{nameof(TryPack)}: returns {result} - p={p}, piece={piece}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(TryPack)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(TryPack)}: returns {result} - p={p}, piece={piece}");
         }
         return result;
     } //TryPack
@@ -250,7 +250,7 @@ internal static class Packer
         }
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(PackGuarded)}", 2.0, $"{nameof(Packer)}.{nameof(PackGuarded)}: returns {ok} - p={p}, piece={piece}, repeat guard={repeat}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(PackGuarded)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(PackGuarded)}: returns {ok} - p={p}, piece={piece}, repeat guard={repeat}");
         }
         return ok;
     } //PackGuarded
@@ -454,7 +454,7 @@ internal static class Packer
         var result = view != null && view.IsValid() && view.GetZDO().GetBool(BuiltFromCargoKey);
         if (RuleLog.IsOn())
         {
-            ModLog.Every($"{nameof(Packer)}.{nameof(IsBuiltFromCargo)}", 2.0, $"{nameof(Packer)}.{nameof(IsBuiltFromCargo)}: returns {result} - piece={piece}");
+            ModLog.Every($"{nameof(Packer)}.{nameof(IsBuiltFromCargo)}", RuleLog.StatusSeconds, $"{nameof(Packer)}.{nameof(IsBuiltFromCargo)}: returns {result} - piece={piece}");
         }
         return result;
     } //IsBuiltFromCargo

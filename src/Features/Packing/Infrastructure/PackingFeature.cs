@@ -27,7 +27,7 @@ internal sealed class PackingFeature : IFeature
         var on = ModSettings.On && ModSettings.PackInWorld.Value;
         if (RuleLog.IsOn())
         {
-            RuleLog.Every($"{nameof(PackingFeature)}.{nameof(IsEnabled)}", 2.0, $"{nameof(PackingFeature)}.{nameof(IsEnabled)}: {on} (Enable Mod {ModSettings.On})");
+            RuleLog.Every($"{nameof(PackingFeature)}.{nameof(IsEnabled)}", RuleLog.StatusSeconds, $"{nameof(PackingFeature)}.{nameof(IsEnabled)}: {on} (Enable Mod {ModSettings.On})");
         }
         return on;
     } //IsEnabled

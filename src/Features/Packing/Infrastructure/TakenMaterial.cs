@@ -17,7 +17,7 @@ internal sealed class TakenMaterial
         Amount = amount;
         if (RuleLog.IsOn())
         {
-            RuleLog.Every(nameof(TakenMaterial), 2.0, $"{nameof(TakenMaterial)}: item={item}, amount={amount}");
+            RuleLog.Every(nameof(TakenMaterial), RuleLog.StatusSeconds, $"{nameof(TakenMaterial)}: item={item}, amount={amount}");
         }
     } //ctor
 

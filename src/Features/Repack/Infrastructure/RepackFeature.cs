@@ -19,7 +19,7 @@ namespace CargoToGo.Features.Repack.Infrastructure
         public bool IsEnabled()
         {
             bool gate = ModSettings.On && ModSettings.Repack.Value;
-            if (CargoToGo.Core.RuleLog.IsOn()) CargoToGo.Core.RuleLog.Every("RepackFeature.IsEnabled", 2, $"RepackFeature.IsEnabled: {gate} (Enable Mod {ModSettings.On})");
+            if (CargoToGo.Core.RuleLog.IsOn()) CargoToGo.Core.RuleLog.Every("RepackFeature.IsEnabled", CargoToGo.Core.RuleLog.StatusSeconds, $"RepackFeature.IsEnabled: {gate} (Enable Mod {ModSettings.On})");
             return gate;
         }
 

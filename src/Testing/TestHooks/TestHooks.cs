@@ -67,8 +67,8 @@ namespace CargoToGo.Testing.TestHooks
         // the scene has none.
         private static Piece PieceByName(string name)
         {
-            var scene_prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
-            Piece p = scene_prefab != null ? scene_prefab.GetComponent<Piece>() : null;
+            var scenePrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            Piece p = scenePrefab != null ? scenePrefab.GetComponent<Piece>() : null;
             // Piece is a Unity object, so this null test uses Unity's equality, and a destroyed
             // component also falls back to the tables.
             return p != null ? p : CargoLookup.PieceFromTables(name);

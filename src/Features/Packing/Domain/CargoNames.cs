@@ -19,9 +19,9 @@ namespace CargoToGo.Features.Packing.Domain {
         /// </summary>
         internal static string CargoFor(string piecePrefab) {
             if (RuleLog.IsOn()) RuleLog.Verbose("CargoNames.CargoFor(piecePrefab=" + piecePrefab + ")");
-            string result66 = PrefabPrefix + piecePrefab;
-            if (RuleLog.IsOn()) RuleLog.Verbose("CargoNames.CargoFor: returns " + result66 + " (line 66)");
-            return result66;
+            string result = PrefabPrefix + piecePrefab;
+            if (RuleLog.IsOn()) RuleLog.Verbose("CargoNames.CargoFor: returns " + result + " (line 66)");
+            return result;
         }
 
         internal static bool IsCargo(string prefabName) {

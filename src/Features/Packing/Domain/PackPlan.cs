@@ -17,9 +17,9 @@ namespace CargoToGo.Features.Packing.Domain {
         internal static int[] Allocate(int[] available, int wanted) {
             if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate", RuleLog.StatusSeconds, "PackPlan.Allocate(available=" + available + ", wanted=" + wanted + ")");
             if (available == null) {
-                int[] result16 = new int[0];
-                if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:16", RuleLog.StatusSeconds, "PackPlan.Allocate: returns " + result16 + " (line 16)");
-                return result16;
+                int[] none = new int[0];
+                if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Allocate:16", RuleLog.StatusSeconds, "PackPlan.Allocate: returns " + none + " (line 16)");
+                return none;
             }
             // The result is always as long as the input, so callers can pair each entry with its
             // source by index; sources never reached stay 0.
@@ -70,9 +70,9 @@ namespace CargoToGo.Features.Packing.Domain {
             // The subtraction runs in long and is floored at 0. The result can never exceed
             // wanted, so the cast back to int cannot overflow. For example, wanted 10 with took
             // [4, 3] gives 3.
-            int result52 = (int)Math.Max(0L, wanted - done);
-            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall:52", RuleLog.StatusSeconds, "PackPlan.Shortfall: returns " + result52 + " (line 52)");
-            return result52;
+            int result = (int)Math.Max(0L, wanted - done);
+            if (RuleLog.IsOn()) RuleLog.Every("PackPlan.Shortfall:52", RuleLog.StatusSeconds, "PackPlan.Shortfall: returns " + result + " (line 52)");
+            return result;
         }
     }
 }

@@ -215,7 +215,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     // Items are counted by shared name, passed through the leave-one rule, and
                     // then floored at 0. For example, a helper result of -1 becomes 0.
                     int raw = AzuBridge.LeaveOne(c.ItemCount(sharedName));
-                    int __result = Mathf.Max(0, raw); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:166", Core.RuleLog.StatusSeconds, $"AzuSource.Count: returns {__result} (line 166)"); return __result;
+                    int count = Mathf.Max(0, raw); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Count:166", Core.RuleLog.StatusSeconds, $"AzuSource.Count: returns {count} (line 166)"); return count;
                 }
                 catch (Exception ex) { ModLog.Verbose("Counting in an AzuCraftyBoxes container failed: " + ex.GetType().Name + ": " + ex.Message); return 0; }
             }
@@ -233,7 +233,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     AzuBridge.ClaimOwnership(c);
                     // The amount the container reports is clamped to 0..take before it is
                     // returned. For example, a report of 6 with take 4 returns 4.
-                    int __result = Mathf.Clamp(c.ProcessContainerInventory(sharedName, 0, take), 0, take); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:185", Core.RuleLog.StatusSeconds, $"AzuSource.Take: returns {__result} (line 185)"); return __result;
+                    int taken = Mathf.Clamp(c.ProcessContainerInventory(sharedName, 0, take), 0, take); if (Core.RuleLog.IsOn()) ModLog.Every("AzuSource.Take:185", Core.RuleLog.StatusSeconds, $"AzuSource.Take: returns {taken} (line 185)"); return taken;
                 }
                 catch (Exception ex) { ModLog.Error("Taking items from an AzuCraftyBoxes container failed | " + ex); return 0; }
             }

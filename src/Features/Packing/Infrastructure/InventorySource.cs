@@ -44,16 +44,16 @@ namespace CargoToGo.Features.Packing.Infrastructure
                     "InventorySource.Count(sharedName=" + sharedName + ", itemPrefab=" + itemPrefab + ")");
             }
 
-            var __result = _inv.CountItems(sharedName, -1);
+            var count = _inv.CountItems(sharedName, -1);
             if (RuleLog.IsOn())
             {
                 ModLog.Every(
                     "InventorySource.Count:43",
                     RuleLog.StatusSeconds,
-                    $"InventorySource.Count: returns {__result} (line 43)");
+                    $"InventorySource.Count: returns {count} (line 43)");
             }
 
-            return __result;
+            return count;
         }
 
         internal override int Take(string sharedName, string itemPrefab, int amount)
@@ -91,16 +91,15 @@ namespace CargoToGo.Features.Packing.Infrastructure
             }
 
             _inv.RemoveItem(sharedName, take);
-            int __result = take;
             if (RuleLog.IsOn())
             {
                 ModLog.Every(
                     "InventorySource.Take:53",
                     RuleLog.StatusSeconds,
-                    $"InventorySource.Take: returns {__result} (line 53)");
+                    $"InventorySource.Take: returns {take} (line 53)");
             }
 
-            return __result;
+            return take;
         }
     }
 }

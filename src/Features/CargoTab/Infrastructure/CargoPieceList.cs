@@ -9,7 +9,6 @@ using BepInEx;
 using CargoToGo.Core;
 using KydlCore.Common;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace CargoToGo.Features.CargoTab.Infrastructure
 {
@@ -56,7 +55,7 @@ namespace CargoToGo.Features.CargoTab.Infrastructure
             if (RuleLog.IsOn())
                 RuleLog.Every(nameof(CargoPieceList) + "." + nameof(UpdateAvailableTags), RuleLog.StatusSeconds,
                     nameof(CargoPieceList) + "." + nameof(UpdateAvailableTags) + "(pieceTable=" +
-                    ((Object)pieceTable)?.name + "): nothing to do (no tags)");
+                    pieceTable?.name + "): nothing to do (no tags)");
         }
 
         public void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable,

@@ -75,7 +75,7 @@ namespace CargoToGo.Features.Packing.Infrastructure
                 ModLog.Every(
                     "CargoFactory.Holder",
                     RuleLog.StatusSeconds,
-                    $"CargoFactory.Holder: returns {( object )_holder} - newly made={fresh}");
+                    $"CargoFactory.Holder: returns {_holder} - newly made={fresh}");
             }
 
             return _holder;

@@ -20,7 +20,7 @@ internal static class PlaceState
     {
         if (RuleLog.IsOn())
         {
-            RuleLog.Every($"{nameof(PlaceState)}.{nameof(Clear)}", RuleLog.StatusSeconds, $"{nameof(PlaceState)}.{nameof(Clear)}: piece {((UnityEngine.Object?)Piece)?.name ?? "-"}, "
+            RuleLog.Every($"{nameof(PlaceState)}.{nameof(Clear)}", RuleLog.StatusSeconds, $"{nameof(PlaceState)}.{nameof(Clear)}: piece {Piece?.name ?? "-"}, "
                 + $"cargo {Cargo?.m_shared?.m_name ?? "-"} forgotten");
         }
         Piece = null;

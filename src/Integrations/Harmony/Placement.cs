@@ -163,7 +163,7 @@ namespace CargoToGo.Integrations.Harmony
                 {
                     // The flag is written to the piece's networked ZDO under CC_FromCargo, and
                     // only when the ZNetView exists and is valid.
-                    net.GetZDO().Set("CC_FromCargo", true);
+                    net.GetZDO().Set(Packer.BuiltFromCargoKey, true);
                     ModLog.Verbose("Tagged placed '" + __instance.name + "' as built from cargo.");
                 }
             }

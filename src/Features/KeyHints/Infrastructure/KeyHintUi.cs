@@ -97,7 +97,7 @@ namespace CargoToGo.Features.KeyHints.Infrastructure
             var ready = EnsureRow(kh, want);
             if (ready) ShowRow(buildHints, want);
             if (RuleLog.IsOn())
-                ModLog.Every(nameof(KeyHintUi) + "." + nameof(Tick), 5d,
+                ModLog.Every(nameof(KeyHintUi) + "." + nameof(Tick), ShowingStatusSeconds,
                     $"{nameof(KeyHintUi)}.Tick: want {want}, row ready {ready}, disabled {_disabled} " +
                     $"(pack hint {ModSettings.PackInWorld.Value}, last key refresh frame {_lastRefresh})");
         }

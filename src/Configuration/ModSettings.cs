@@ -86,9 +86,8 @@ namespace CargoToGo.Configuration
                 // the next pair is tried.
                 if (orphans.Contains(def) && bool.TryParse((orphans[def] as string ?? "").Trim(), out bool value))
                 {
-                    bool first = value;
-                    if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.Old: returns " + first + " (line 50)");
-                    return first;
+                    if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.Old: returns " + value + " (line 50)");
+                    return value;
                 }
             }
             if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.Old: returns true (line 54) - inputs (c=" + c + ")");
@@ -110,14 +109,12 @@ namespace CargoToGo.Configuration
                 // instead.
                 if (orphans.Contains(def) && float.TryParse((orphans[def] as string ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
                 {
-                    float found = value;
-                    if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.OldFloat: returns " + found + " (line 70)");
-                    return found;
+                    if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.OldFloat: returns " + value + " (line 70)");
+                    return value;
                 }
             }
-            float first = fallback;
-            if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.OldFloat: returns " + first + " (line 74)");
-            return first;
+            if (RuleLog.IsOn()) ModLog.Verbose("ModSettings.OldFloat: returns " + fallback + " (line 74)");
+            return fallback;
         }
 
         internal static void Bind(ConfigFile c)

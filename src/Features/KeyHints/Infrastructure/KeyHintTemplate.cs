@@ -48,12 +48,12 @@ namespace CargoToGo.Features.KeyHints.Infrastructure {
 
         // Fallback: the first text under the given object (inactive ones included) serves
         // as both label and key; false when there is none.
-        internal static bool FallbackTexts(GameObject bh, out TMP_Text label, out TMP_Text key) {
-            TMP_Text[] texts = bh.GetComponentsInChildren<TMP_Text>(true);
+        internal static bool FallbackTexts(GameObject buildHints, out TMP_Text label, out TMP_Text key) {
+            TMP_Text[] texts = buildHints.GetComponentsInChildren<TMP_Text>(true);
             // With a single text found, label and key are the same object, so changing one changes
             // the other.
             label = key = texts.Length != 0 ? texts[0] : null;
-            ModLog.Verbose("KeyHintTemplate.FallbackTexts: " + texts.Length + " text(s) under " + bh.name);
+            ModLog.Verbose("KeyHintTemplate.FallbackTexts: " + texts.Length + " text(s) under " + buildHints.name);
             return label != null;
         }
 
